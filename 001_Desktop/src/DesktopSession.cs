@@ -5,7 +5,7 @@ using HikariDenwaSimulator;
 internal sealed class DesktopSession : IDisposable {
     private static CallerIdPresentation Presentation(string? name) {
         if (name is null)
-            return CallerIdPresentation.Default;
+            return CallerIdPresentation.Notify;
         // IsDefined rejects numeric strings such as "99", which TryParse accepts.
         if (!Enum.TryParse(name, out CallerIdPresentation value) || !Enum.IsDefined(value))
             throw new ArgumentException("番号通知の指定が不正です。");
@@ -341,7 +341,7 @@ internal sealed class DesktopSession : IDisposable {
     public void Call(string destination, string? caller, string? presentation = null) {
         // A caller number is required only with the default presentation.
         if (string.IsNullOrWhiteSpace(destination) || (Presentation(presentation) ==
-            CallerIdPresentation.Default && string.IsNullOrWhiteSpace(caller)))
+            CallerIdPresentation.Notify && string.IsNullOrWhiteSpace(caller)))
             throw new ArgumentException("着信先と発信者番号を入力してください。");
         lock (_gate) Track(Running().Calls.PlaceTestCallToPbxAsync(destination, new(caller, Presentation(presentation))));
     }

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using HikariDenwaSimulator.Core;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 

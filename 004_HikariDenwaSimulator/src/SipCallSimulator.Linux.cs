@@ -179,12 +179,13 @@ public sealed class SipCallSimulator
         ScenarioState scenarioState,
         SimulatorConfig config,
         SipRegistrarServer registrar,
-        Func<bool, (VoIPMediaSession Session, HoldableAudioEndPoint AudioSource)> createVoiceMedia,
-        Func<string, string, T30AudioBridge> createFaxBridge,
+        Func<bool, (VoIPMediaSession Session, HoldableAudioEndPoint AudioSource)>? createVoiceMedia = null,
+        Func<string, string, T30AudioBridge>? createFaxBridge = null,
         Func<string, string, T30AudioBridge>? createFaxReceiver = null)
     {
-        _createVoiceMedia = createVoiceMedia;
-        _createFaxBridge = createFaxBridge;
+        _createVoiceMedia = createVoiceMedia ?? (disableSource => CreateVoiceMediaSession(disableSource, RtpBindAddress(config), 0,
+            message => OnLog?.Invoke(message)));
+        _createFaxBridge = createFaxBridge ?? ((path, ident) => new T30AudioBridge(path, ident));
         // When no receiver factory is given, the default builds a T30AudioBridge with its third
         // argument set to true, the same form the receive path expects.
         _createFaxReceiver = createFaxReceiver ?? ((path, ident) => new T30AudioBridge(path, ident, true));
@@ -363,7 +364,7 @@ public sealed class SipCallSimulator
 
     /// <summary>網→PBX試験発信（フレッツ網に接続した実電話を模して）。</summary>
     public Task<bool> PlaceTestCallToPbxAsync(string calledNumber, string? callerNumber)
-        => PlaceTestCallToPbxAsync(calledNumber, new OutboundCallerId(callerNumber, CallerIdPresentation.Default));
+        => PlaceTestCallToPbxAsync(calledNumber, new OutboundCallerId(callerNumber, CallerIdPresentation.Notify));
 
     /// <returns>発信に成功して通話が確立したらtrue。失敗したらfalse。</returns>
     public async Task<bool> PlaceTestCallToPbxAsync(string calledNumber, OutboundCallerId caller)
@@ -552,7 +553,7 @@ public sealed class SipCallSimulator
 
     /// <summary>網→PBXのFAX試験発信。フレッツ網に接続したFAX機を模します。</summary>
     public Task<bool> PlaceTestFaxCallToPbxAsync(string calledNumber, string? callerNumber, string tiffPath, int pageCount = 1)
-        => PlaceTestFaxCallToPbxAsync(calledNumber, new OutboundCallerId(callerNumber, CallerIdPresentation.Default), tiffPath, pageCount);
+        => PlaceTestFaxCallToPbxAsync(calledNumber, new OutboundCallerId(callerNumber, CallerIdPresentation.Notify), tiffPath, pageCount);
 
     /// <summary>
     /// Returns true once the call has connected, whatever the fax result, and false when setup
@@ -724,7 +725,7 @@ public sealed class SipCallSimulator
 
     public Task RunConcurrentCallCapacityTestAsync(string calledNumber, string? callerNumber,
         TimeSpan holdAfterBusyDuration, CancellationToken cancellationToken)
-        => RunConcurrentCallCapacityTestAsync(calledNumber, new OutboundCallerId(callerNumber, CallerIdPresentation.Default),
+        => RunConcurrentCallCapacityTestAsync(calledNumber, new OutboundCallerId(callerNumber, CallerIdPresentation.Notify),
             holdAfterBusyDuration, cancellationToken);
 
     /// <summary>
@@ -1508,7 +1509,7 @@ public sealed class SipCallSimulator
 
         var agent = CreateLinuxUserAgent(_sipTransport);
         var call = new InboundCall(Interlocked.Increment(ref _inboundSequence), agent, agent.AcceptCall(inviteRequest),
-            inviteRequest, FaultScenario.None, callerNumber, dialedNumber) { ChannelHeld = true, IsFax = true };
+            inviteRequest, FaultScenario.Normal, callerNumber, dialedNumber) { ChannelHeld = true, IsFax = true };
         NoteRemoteSdp(call, inviteRequest.Header.CallId, inviteRequest.Body);
         LogChannelUsage();
 
@@ -2665,7 +2666,7 @@ public sealed class SipCallSimulator
 
     public Task<CapacityResult> MeasureCapacityAsync(string destination, string? caller, CapacityOptions options,
         Action<CapacityProgress> progress, CancellationToken token)
-        => MeasureCapacityAsync(destination, new OutboundCallerId(caller, CallerIdPresentation.Default), options, progress, token);
+        => MeasureCapacityAsync(destination, new OutboundCallerId(caller, CallerIdPresentation.Notify), options, progress, token);
 
     /// <summary>
     /// Measures how many simultaneous incoming calls the PBX accepts, using CallCapacityProbe. The
@@ -2936,7 +2937,7 @@ public sealed class SipCallSimulator
         /// <summary>網→PBX試験発信の呼。</summary>
         public static InboundCall CreateOutbound(
             int id, SIPUserAgent agent, string calledNumber, string callerNumber)
-            => new(id, agent, null, null, FaultScenario.None, callerNumber, calledNumber) { Outbound = true };
+            => new(id, agent, null, null, FaultScenario.Normal, callerNumber, calledNumber) { Outbound = true };
 
         public int Id { get; }
         public SIPUserAgent Agent { get; }
