@@ -255,6 +255,7 @@ public class VoIPMediaSession
             _socket.Dispose();
             throw;
         }
+        LocalRtpPort = ((IPEndPoint)_socket.LocalEndPoint!).Port;
         AudioRtcpSession = new RTCPSession();
     }
 
@@ -262,7 +263,7 @@ public class VoIPMediaSession
 
     public RTCPSession? AudioRtcpSession { get; }
 
-    internal int LocalRtpPort => ((IPEndPoint)_socket.LocalEndPoint!).Port;
+    internal int LocalRtpPort { get; }
     internal bool IsClosed => _closed;
 
     private List<AudioFormat> LocalFormats() =>
