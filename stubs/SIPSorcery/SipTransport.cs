@@ -61,7 +61,15 @@ public sealed class SIPUDPChannel
 
     internal void Send(IPEndPoint destination, byte[] data)
     {
-        if (!_closed) _socket.SendTo(data, destination);
+        try
+        {
+            if (!_closed) _socket.SendTo(data, destination);
+        }
+        catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
+        {
+            // UDP gives no delivery promise; a failed send is treated like a lost datagram.
+            System.Diagnostics.Debug.WriteLine("SIP send failed: " + ex.Message);
+        }
     }
 
     /// <summary>The address this channel puts in Via and Contact toward a destination.</summary>
@@ -171,6 +179,7 @@ public sealed class SIPTransport : IDisposable
         public bool Final;
         public bool Cancelled;
         public DateTime FinalAt;
+        public DateTime Created = DateTime.UtcNow;
         public ICancellableUas? Uas;
     }
 
@@ -380,7 +389,16 @@ public sealed class SIPTransport : IDisposable
             var port = int.TryParse(rport, out var p) && p > 0 ? p : via.Port > 0 ? via.Port : 5060;
             destination = new IPEndPoint(IPAddress.Parse(host), port);
         }
-        var channel = PickChannel(response.LocalSIPEndPoint, destination.AddressFamily);
+        SIPUDPChannel channel;
+        try
+        {
+            channel = PickChannel(response.LocalSIPEndPoint, destination.AddressFamily);
+        }
+        catch (InvalidOperationException)
+        {
+            // After the channel is closed there is nowhere to answer from; the response is dropped.
+            return Task.CompletedTask;
+        }
         var local = response.LocalSIPEndPoint ?? new SIPEndPoint(channel.ListeningEndPoint);
         SIPResponseOutTraceEvent?.Invoke(local, new SIPEndPoint(destination), response);
         var bytes = response.ToBytes();
@@ -458,8 +476,10 @@ public sealed class SIPTransport : IDisposable
                     PickChannel(local, remote.Address.AddressFamily).Send(remote.GetIPEndPoint(), existing.LastResponse);
                 return;
             }
+            // Finished transactions are kept 64 s for retransmissions; unanswered ones at most 10 minutes.
             var expired = DateTime.UtcNow.AddSeconds(-64);
-            foreach (var old in _serverTransactions.Where(p => p.Value.Final && p.Value.FinalAt < expired).Select(p => p.Key).ToList())
+            var abandoned = DateTime.UtcNow.AddMinutes(-10);
+            foreach (var old in _serverTransactions.Where(p => p.Value.Final ? p.Value.FinalAt < expired : p.Value.Created < abandoned).Select(p => p.Key).ToList())
                 _serverTransactions.Remove(old);
             tx = new ServerTransaction { Request = request };
             if (request.Method == SIPMethodsEnum.ACK) { tx.Final = true; tx.FinalAt = DateTime.UtcNow; }

@@ -253,7 +253,8 @@ namespace SIPSorcery.SIP.App
                 _gotProvisional = _cancelRequested = _cancelSent = _terminated = false;
                 _localHold = _remoteHold = false;
             }
-            _transport.AddClientHandler(key, (local, remote, response) => OnInviteResponse(invite, response, final));
+            var call = new ClientCall(invite, final);
+            _transport.AddClientHandler(key, (local, remote, response) => OnInviteResponse(call, response));
             try
             {
                 _transport.SendRequest(invite);
@@ -347,9 +348,19 @@ namespace SIPSorcery.SIP.App
             return await final.Task.ConfigureAwait(false);
         }
 
-        /// <summary>Runs on the transport's receive thread for each response to our INVITE.</summary>
-        private void OnInviteResponse(SIPRequest invite, SIPResponse response, TaskCompletionSource<SIPResponse?> final)
+        /// <summary>One outgoing INVITE and the dialog its 2xx made.</summary>
+        private sealed class ClientCall(SIPRequest invite, TaskCompletionSource<SIPResponse?> final)
         {
+            public SIPRequest Invite { get; } = invite;
+            public TaskCompletionSource<SIPResponse?> Final { get; } = final;
+            public SIPDialogue? Dialogue;
+        }
+
+        /// <summary>Runs on the transport's receive thread for each response to our INVITE.</summary>
+        private void OnInviteResponse(ClientCall call, SIPResponse response)
+        {
+            var invite = call.Invite;
+            var final = call.Final;
             if (response.StatusCode < 200)
             {
                 bool sendCancel;
@@ -371,21 +382,23 @@ namespace SIPSorcery.SIP.App
             }
             // 2xx, possibly retransmitted: the dialog is made once, and every 2xx is ACKed.
             SIPDialogue? dialogue;
+            var isNew = false;
             lock (_gate)
             {
-                dialogue = _dialogue;
-                if (dialogue is null && ReferenceEquals(_invite, invite))
+                dialogue = call.Dialogue;
+                if (dialogue is null)
                 {
                     var remoteTarget = response.Header.Contact.FirstOrDefault()?.ContactURI.CopyOf() ?? invite.URI.CopyOf();
                     var routes = response.Header.RecordRoutes.AsEnumerable().Reverse().ToList();
                     var local = invite.Header.From.CopyOf();
                     var remote = response.Header.To.CopyOf();
                     dialogue = new SIPDialogue(invite.Header.CallId, local, remote, invite.Header.CSeq, 0, remoteTarget, routes, invite.LocalSIPEndPoint);
-                    _dialogue = dialogue;
+                    call.Dialogue = dialogue;
+                    isNew = ReferenceEquals(_invite, invite);
+                    if (isNew) _dialogue = dialogue;
                 }
             }
-            if (dialogue is null) return;
-            _transport.AddDialogOwner(this);
+            if (isNew) _transport.AddDialogOwner(this);
             SendAck(invite, response, dialogue);
             final.TrySetResult(response);
         }
@@ -480,6 +493,7 @@ namespace SIPSorcery.SIP.App
         public async Task<bool> Answer(SIPServerUserAgent uas, VoIPMediaSession mediaSession, string[] customHeaders)
         {
             var invite = uas.CallRequest;
+            if (uas.IsCancelled) return false;
             var local = invite.LocalSIPEndPoint;
             var address = local?.GetIPEndPoint().Address;
             string body;
@@ -510,6 +524,9 @@ namespace SIPSorcery.SIP.App
             var dialogue = new SIPDialogue(invite.Header.CallId, localParty, remoteParty, Random.Shared.Next(1, 10000), invite.Header.CSeq,
                 remoteTarget, new List<string>(invite.Header.RecordRoutes), local);
 
+            // The media starts before the 200 goes out, so a media failure can still be answered
+            // with an error by the caller.
+            await mediaSession.Start().ConfigureAwait(false);
             if (!uas.TryFinish()) return false;
             lock (_gate)
             {
@@ -522,7 +539,6 @@ namespace SIPSorcery.SIP.App
             }
             _transport.AddDialogOwner(this);
             await _transport.SendResponseAsync(ok, false).ConfigureAwait(false);
-            await mediaSession.Start().ConfigureAwait(false);
             return true;
         }
 
