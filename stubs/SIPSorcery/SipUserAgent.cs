@@ -692,7 +692,8 @@ namespace SIPSorcery.SIP.App
                     var offer = SDP.ParseSDPDescription(request.Body);
                     media.SetRemoteDescription(SdpType.offer, offer);
                     body = media.CreateAnswer(address, localDirection).ToString();
-                    held = offer.AudioDirection is "sendonly" or "inactive";
+                    // Older peers hold with c=0.0.0.0 (no RTP address) instead of a direction.
+                    held = offer.AudioDirection is "sendonly" or "inactive" || offer.AudioEndPoint is null;
                 }
                 else
                 {
