@@ -13,7 +13,6 @@ namespace SIPSorcery.Media;
 public sealed class AudioEncoder
 {
     private const int Bias = 0x84;
-    private const int Clip = 32635;
 
     public AudioEncoder(bool includeLinearFormats = false, bool includeOpus = false)
     {
@@ -42,15 +41,20 @@ public sealed class AudioEncoder
 
     internal static byte LinearToMuLaw(short sample)
     {
-        int value = sample;
-        var sign = value < 0 ? 0x80 : 0;
-        if (value < 0) value = -value;
-        if (value > Clip) value = Clip;
-        value += Bias;
-        var exponent = 7;
-        for (var mask = 0x4000; (value & mask) == 0 && exponent > 0; mask >>= 1) exponent--;
-        var mantissa = (value >> (exponent + 3)) & 0x0F;
-        return (byte)~(sign | (exponent << 4) | mantissa);
+        // ITU-T G.711 on the 14-bit magnitude: bias 33, eight segments, sign in the top bit.
+        var value = sample >> 2;
+        var mask = 0xFF;
+        if (value < 0)
+        {
+            value = -value;
+            mask = 0x7F;
+        }
+        if (value > 8159) value = 8159;
+        value += 33;
+        var segment = 0;
+        for (var end = 0x3F; value > end; end = (end << 1) | 1) segment++;
+        if (segment > 7) return (byte)(0x7F ^ mask);
+        return (byte)(((segment << 4) | ((value >> (segment + 1)) & 0x0F)) ^ mask);
     }
 
     internal static short MuLawToLinear(byte encoded)

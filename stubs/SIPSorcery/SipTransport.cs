@@ -423,8 +423,9 @@ public sealed class SIPTransport : IDisposable
 
     private void Receive(SIPUDPChannel channel, IPEndPoint remoteEndPoint, byte[] buffer, int count)
     {
-        // Keep-alives (CRLF) and anything too short to be SIP are dropped.
+        // Keep-alives (CRLF), anything too short to be SIP, and datagrams on a removed channel are dropped.
         if (count < 12) return;
+        lock (_gate) if (!_channels.Contains(channel)) return;
         SIPMessage message;
         try
         {
