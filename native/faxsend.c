@@ -21,9 +21,6 @@ typedef void (*faxsend_completion_cb)(void *user_data, int completion_code, int 
 typedef void (*faxsend_frame_cb)(void *user_data, int incoming, const uint8_t *msg, int len);
 typedef void (*faxsend_phase_cb)(void *user_data, int result_code);
 
-/* The same limit as FaxTransferLimits.MaximumPages: pages kept per received fax. */
-#define FAXSEND_MAX_RX_PAGES 50
-
 typedef struct
 {
     fax_state_t *fax;
@@ -174,7 +171,7 @@ void *faxsend_create_receiver(const char *tiff_out_path, const char *local_ident
         return NULL;
     h = create(0, local_ident);
     if (h != NULL)
-        t30_set_rx_file(fax_get_t30_state(h->fax), tiff_out_path, FAXSEND_MAX_RX_PAGES);
+        t30_set_rx_file(fax_get_t30_state(h->fax), tiff_out_path, -1);
     return h;
 }
 
