@@ -101,7 +101,7 @@ public sealed class LinuxSipHost : IDisposable
         _config = config;
         Registrar = new(_transport, Scenario, config);
         Calls = new(_transport, Scenario, config, Registrar);
-        _sessionTimers = new(_transport, Calls.SessionTimerAgents, message => OnLog?.Invoke(message), sendUpdate: true);
+        _sessionTimers = new(_transport, Calls.SessionTimerAgents, message => OnLog?.Invoke(message), automatic: true);
         Registrar.OnLog += message => OnLog?.Invoke(message);
         Calls.OnLog += message => OnLog?.Invoke(message);
     }
