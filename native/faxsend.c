@@ -5,7 +5,8 @@
  * One handle is one fax call: faxsend_create sends a TIFF as the calling party,
  * faxsend_create_receiver answers and writes the received pages to a TIFF. Audio goes in
  * through faxsend_rx and comes out through faxsend_tx; the caller serialises every call on a
- * handle. The frame and phase B/D callbacks run inside faxsend_rx/faxsend_tx. The completion
+ * handle. The frame and phase B/D callbacks run inside faxsend_rx/faxsend_tx. ECM is offered, so
+ * the session corrects line errors the way office fax machines do. The completion
  * callback runs at the very end of the faxsend_rx/faxsend_tx call that finished the session,
  * after spandsp has returned, so the callback may free the handle.
  */
@@ -41,11 +42,21 @@ typedef struct
     int completion_bit_rate;
 } faxsend_t;
 
+/* The phase callbacks report the session's T30_ERR_... status (T30AudioBridge names these),
+   not the frame code spandsp hands its phase handlers. */
+static int current_status(t30_state_t *t30)
+{
+    t30_stats_t stats;
+
+    t30_get_transfer_statistics(t30, &stats);
+    return stats.current_status;
+}
+
 static int phase_b_handler(t30_state_t *t30, void *user_data, int result)
 {
     faxsend_t *h = user_data;
     if (h->phase_b && !h->freeing)
-        h->phase_b(h->phase_b_user, result);
+        h->phase_b(h->phase_b_user, current_status(t30));
     return T30_ERR_OK;
 }
 
@@ -53,7 +64,7 @@ static int phase_d_handler(t30_state_t *t30, void *user_data, int result)
 {
     faxsend_t *h = user_data;
     if (h->phase_d && !h->freeing)
-        h->phase_d(h->phase_d_user, result);
+        h->phase_d(h->phase_d_user, current_status(t30));
     return T30_ERR_OK;
 }
 
@@ -75,6 +86,10 @@ static void phase_e_handler(t30_state_t *t30, void *user_data, int completion_co
 static void frame_handler(t30_state_t *t30, void *user_data, int direction, const uint8_t msg[], int len)
 {
     faxsend_t *h = user_data;
+
+    /* Only T.30 control frames: ECM image data (FCD, RCP) would be hundreds of frames a page. */
+    if (len >= 3 && (msg[2] == T4_FCD || msg[2] == T4_RCP))
+        return;
     if (h->frame && !h->freeing)
         h->frame(h->frame_user, direction ? 1 : 0, msg, len);
 }
