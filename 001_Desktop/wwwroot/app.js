@@ -24,7 +24,9 @@ async function api(method, path, body) {
 		headers["Content-Type"] = "application/json";
 		body = JSON.stringify(body);
 	}
-	const response = await fetch(path, { method, headers, body, cache: "no-store" });
+	let response;
+	try { response = await fetch(path, { method, headers, body, cache: "no-store" }); }
+	catch (e) { throw new Error("画面用サーバーに接続できません。シミュレーターが起動しているか確認してください。"); }
 	if (!response.ok) {
 		let message = "";
 		try { message = (await response.json()).Error || ""; } catch (e) { }
