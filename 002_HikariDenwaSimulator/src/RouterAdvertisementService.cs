@@ -71,6 +71,9 @@ public sealed class RouterAdvertisementService : IDisposable
             // Hosts discard neighbour discovery messages whose hop limit is not 255.
             socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.MulticastTimeToLive, 255);
             socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IpTimeToLive, 255);
+            // Without this the NIC's own stack takes the looped-back advertisement and adds a
+            // SLAAC address that no revert removes.
+            socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.MulticastLoopback, false);
             // Bound to the link-local address because hosts accept advertisements only from a
             // link-local source.
             socket.Bind(new IPEndPoint(new IPAddress(local.GetAddressBytes(), index), 0));
