@@ -343,7 +343,7 @@ internal sealed class DesktopSession : IDisposable {
         if (string.IsNullOrWhiteSpace(destination) || (Presentation(presentation) ==
             CallerIdPresentation.Notify && string.IsNullOrWhiteSpace(caller)))
             throw new ArgumentException("着信先と発信者番号を入力してください。");
-        lock (_gate) Track(Running().Calls.PlaceTestCallToPbxAsync(destination, new(caller, Presentation(presentation))));
+        lock (_gate) Track(Running().Calls.PlaceTestCallToPbxAsync(destination, new OutboundCallerId(caller, Presentation(presentation))));
     }
     public LinuxNetworkPlan NetworkPlan() { lock (_gate) return LinuxNetworkPlan.Build(_config); }
     public void NetworkOperation(string operation) {
