@@ -13,7 +13,7 @@ if [ -z "$token" ]; then
   exit 1
 fi
 url="http://127.0.0.1:$port/#$token"
-if command -v xdg-open >/dev/null 2>&1 && xdg-open "$url" >/dev/null 2>&1; then
+if command -v xdg-open >/dev/null 2>&1 && xdg-open "$url" 2>/dev/null; then
   exit 0
 fi
 echo "ブラウザーを開けません。次のアドレスを開いてください: $url"
