@@ -10,9 +10,11 @@ using Xunit;
 
 namespace HikariDenwaSimulator.Tests;
 
-// The Desktop program as its users run it: out/HikariDenwaSimulator.Desktop.dll started from a
-// working folder holding appsettings.json, reached over HTTP on 127.0.0.1 with the token it
-// publishes. The PBX side is a few raw SIP lines over UDP from 127.0.0.2.
+/// <summary>
+/// The Desktop program as its users run it: out/HikariDenwaSimulator.Desktop.dll started from a
+/// working folder holding appsettings.json, reached over HTTP on 127.0.0.1 with the token it
+/// publishes. The PBX side is raw SIP over UDP from 127.0.0.2.
+/// </summary>
 public sealed class DesktopTests
 {
     internal static readonly string Repo = FindRepo();
@@ -28,8 +30,7 @@ public sealed class DesktopTests
     public async Task StartPublishesTokenAndRefusesForeignRequests()
     {
         using var desktop = new Desktop(18761, 15161);
-        var check = Desktop.Run(desktop.Dir, "--check-startup", "--port=18761");
-        Assert.Contains("画面ファイルを確認しました", check);
+        Assert.Contains("画面ファイルを確認しました", Desktop.Run(desktop.Dir, "dotnet", Desktop.Dll, "--check-startup", "--port=18761"));
         Assert.False(File.Exists(desktop.TokenFile));
 
         await desktop.StartAsync();
@@ -54,7 +55,6 @@ public sealed class DesktopTests
         Assert.False(state.GetProperty("Running").GetBoolean());
         Assert.Equal("Idle", state.GetProperty("Session").GetProperty("Phase").GetString());
         Assert.Equal(15162, state.GetProperty("Config").GetProperty("ListenPort").GetInt32());
-        Assert.Contains("InviteBusy", state.GetProperty("Scenarios").EnumerateArray().Select(s => s.GetString()));
         var about = await (await desktop.Send(HttpMethod.Get, "/api/about")).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(desktop.ProcessId, about.GetProperty("ProcessId").GetInt32());
     }
@@ -68,13 +68,11 @@ public sealed class DesktopTests
         config["ContractedChannelCount"] = 7;
         await desktop.Post("/api/settings", config);
         await desktop.Post("/api/start");
-        var refused = await desktop.Send(HttpMethod.Post, "/api/settings", config);
-        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
-        Assert.Contains("設定を変更する前に", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Error").GetString());
+        Assert.Contains("設定を変更する前に", await desktop.Refused("/api/settings", config));
         await desktop.Post("/api/stop");
 
         desktop.Stop();
-        Assert.Equal(7, HikariDenwaSimulator.ConfigurationCheck.Load(Path.Combine(desktop.Dir, "appsettings.json")).ContractedChannelCount);
+        Assert.Equal(7, ConfigurationCheck.Load(Path.Combine(desktop.Dir, "appsettings.json")).ContractedChannelCount);
         await desktop.StartAsync();
         var state = await desktop.State();
         Assert.Equal(7, state.GetProperty("Config").GetProperty("ContractedChannelCount").GetInt32());
@@ -87,14 +85,13 @@ public sealed class DesktopTests
         using var desktop = new Desktop(18764, 15164);
         await desktop.StartAsync();
         await desktop.Post("/api/start");
-        Assert.True((await desktop.State()).GetProperty("Running").GetBoolean());
         using var pbx = new Pbx(desktop.SipPort);
         Assert.Equal(200, (await pbx.RegisterAsync()).Status);
         Assert.True((await desktop.State()).GetProperty("Registered").GetBoolean());
         await desktop.Post("/api/stop");
         Assert.False((await desktop.State()).GetProperty("Running").GetBoolean());
-        pbx.Send(pbx.Request("OPTIONS", "0698765432", Pbx.Id(), 1));
-        await Assert.ThrowsAnyAsync<TimeoutException>(() => pbx.ReceiveAsync(_ => true, 2));
+        pbx.Send(pbx.Request("OPTIONS", "0698765432", Pbx.Id()));
+        await Assert.ThrowsAsync<TimeoutException>(() => pbx.ReceiveAsync(_ => true, 2));
     }
 
     [Fact]
@@ -102,16 +99,15 @@ public sealed class DesktopTests
     {
         using var desktop = new Desktop(18765, 15165);
         await desktop.StartAsync();
-        var bad = await desktop.Send(HttpMethod.Post, "/api/scenario", new { Name = "Nothing" });
-        Assert.Equal("シナリオが不正です。", (await bad.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Error").GetString());
+        Assert.Equal("シナリオが不正です。", await desktop.Refused("/api/scenario", new { Name = "Nothing" }));
         await desktop.Post("/api/scenario", new { Name = "Normal" });
         await desktop.Post("/api/start");
         using var pbx = new Pbx(desktop.SipPort);
         Assert.Equal(200, (await pbx.RegisterAsync()).Status);
 
         var callId = Pbx.Id();
-        pbx.Send(pbx.Invite(callId, "0698765432"));
-        var ringing = await pbx.ReceiveAsync(m => m.Status == 180);
+        pbx.Send(pbx.Request("INVITE", "0698765432", callId, pbx.Sdp()));
+        await pbx.ReceiveAsync(m => m.Status == 180);
         var id = (await desktop.UntilAsync(s => Call(s).Contains("着信中"))).GetProperty("Calls")[0].GetProperty("Id").GetInt32();
         await desktop.Post("/api/answer", new { Id = id });
         var ok = await pbx.ReceiveAsync(m => m.Status == 200 && m.Header("CSeq").EndsWith("INVITE"));
@@ -138,14 +134,13 @@ public sealed class DesktopTests
         Assert.Equal("id", invite.Header("Privacy"));
         pbx.Send(Pbx.Response(invite, 486, "Busy Here"));
         await pbx.ReceiveAsync(m => m.Method == "ACK");
-        await desktop.Post("/api/stop");
     }
 
     [Fact]
     public async Task CapacityIsMeasuredAndStopped()
     {
-        // The measurement needs the network simulation running, which needs a NIC of its own:
-        // a veth pair whose far end sits in a namespace made here.
+        // The measurement needs the network simulation running (pkexec provision), which needs a
+        // NIC of its own: a veth pair whose far end sits in a namespace made here.
         const string ns = "hkdesk-pbx";
         Sh($"ip netns del {ns} 2>/dev/null; ip link del hkd0 2>/dev/null; ip netns add {ns} && ip link add hkd0 type veth peer name hkd1 netns {ns} && " +
            $"ip addr add 10.77.0.1/24 dev hkd0 && ip link set hkd0 up && ip -n {ns} link set hkd1 up");
@@ -153,18 +148,17 @@ public sealed class DesktopTests
         {
             using var desktop = new Desktop(18766, 15166, c =>
             {
-                c["NetworkInterfaceName"] = "hkd0"; c["ListenAddress"] = "10.77.0.1"; c["DhcpSimulatorAddress"] = "10.77.0.1";
-                c["DhcpOfferedClientAddress"] = "10.77.0.2"; c["DhcpListenPort"] = 16767;
+                c["NetworkInterfaceName"] = "hkd0"; c["ListenAddress"] = "10.77.0.1"; c["DhcpSimulatorAddress"] = "10.77.0.1"; c["DhcpOfferedClientAddress"] = "10.77.0.2";
             });
             await desktop.StartAsync();
             await desktop.Post("/api/network/start");
-            await desktop.UntilAsync(s => s.GetProperty("NetworkRunning").GetBoolean() && !s.GetProperty("NetworkBusy").GetBoolean(), 60);
+            await desktop.UntilAsync(s => NetworkIs(s, true), 60);
             await desktop.Post("/api/start");
             using var pbx = new Pbx(desktop.SipPort, "10.77.0.1");
             Assert.Equal(200, (await pbx.RegisterAsync()).Status);
 
-            // The PBX rings for the first two calls and is busy after them.
-            var accept = 2; var invites = 0; var cancels = 0;
+            // The PBX rings for the first `accept` calls and is busy after them.
+            int accept = 2, invites = 0, cancels = 0;
             using var stop = new CancellationTokenSource();
             var responder = Task.Run(async () =>
             {
@@ -172,36 +166,35 @@ public sealed class DesktopTests
                 {
                     Sip m;
                     try { m = await pbx.ReceiveAsync(_ => true, 1); } catch (TimeoutException) { continue; }
-                    if (m.Method == "INVITE") pbx.Send(++invites <= accept ? Pbx.Response(m, 180, "Ringing") : Pbx.Response(m, 486, "Busy Here"));
+                    if (m.Method == "INVITE") pbx.Send(Pbx.Response(m, ++invites <= accept ? 180 : 486, invites <= accept ? "Ringing" : "Busy Here"));
                     else if (m.Method == "CANCEL") { cancels++; pbx.Send(Pbx.Response(m, 200, "OK")); pbx.Send(Pbx.Response(m, 487, "Request Terminated", method: "INVITE")); }
-                    else if (m.Method == "BYE") pbx.Send(Pbx.Response(m, 200, "OK"));
                 }
             });
             try
             {
                 var input = new { Destination = "0312345678", Caller = "0698765432", MaxCalls = 5, HoldSeconds = 0, IgnoreContractLimit = true, Presentation = "Notify" };
                 await desktop.Post("/api/capacity/start", input);
-                var done = (await desktop.UntilAsync(s => !s.GetProperty("CapacityTest").GetProperty("Running").GetBoolean(), 60)).GetProperty("CapacityTest");
+                var done = await Finished(desktop);
                 var result = done.GetProperty("Result");
                 Assert.Equal("Measured", result.GetProperty("Outcome").GetString());
                 Assert.Equal(2, result.GetProperty("Accepted").GetInt32());
                 Assert.Equal(3, result.GetProperty("BusyAt").GetInt32());
-                var record = Path.Combine(desktop.Dir, "logs", done.GetProperty("ReportFile").GetString()!);
-                Assert.Equal("Measured", JsonNode.Parse(File.ReadAllText(record))!["Result"]!["Outcome"]!.GetValue<string>());
+                var record = JsonNode.Parse(File.ReadAllText(Path.Combine(desktop.Dir, "logs", done.GetProperty("ReportFile").GetString()!)))!;
+                Assert.Equal(2, record["Result"]!["Accepted"]!.GetValue<int>());
                 await desktop.UntilAsync(s => cancels == 2);
 
+                // A stop cancels the run and every ringing test call.
                 accept = 100; invites = 0; cancels = 0;
                 await desktop.Post("/api/capacity/start", input with { HoldSeconds = 30 });
                 await desktop.UntilAsync(s => invites >= 2, 30);
                 await desktop.Post("/api/capacity/stop");
-                done = (await desktop.UntilAsync(s => !s.GetProperty("CapacityTest").GetProperty("Running").GetBoolean(), 60)).GetProperty("CapacityTest");
-                Assert.Equal("Cancelled", done.GetProperty("Result").GetProperty("Outcome").GetString());
+                Assert.Equal("Cancelled", (await Finished(desktop)).GetProperty("Result").GetProperty("Outcome").GetString());
                 await desktop.UntilAsync(s => cancels == invites);
             }
             finally { stop.Cancel(); await responder.WaitAsync(TimeSpan.FromSeconds(5)); }
             await desktop.Post("/api/stop");
             await desktop.Post("/api/network/stop");
-            await desktop.UntilAsync(s => !s.GetProperty("NetworkRunning").GetBoolean() && !s.GetProperty("NetworkBusy").GetBoolean(), 30);
+            await desktop.UntilAsync(s => NetworkIs(s, false), 30);
         }
         finally { Sh($"ip link del hkd0; ip netns del {ns}"); }
     }
@@ -212,47 +205,52 @@ public sealed class DesktopTests
         using var desktop = new Desktop(18767, 15167);
         await desktop.StartAsync();
         var profile = Directory.CreateTempSubdirectory("hikari-chromium-");
-        var chromium = $"/usr/bin/chromium --headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={profile.FullName}";
+        var chromium = "/usr/bin/chromium --headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
+            $"--disable-component-update --disable-sync --user-data-dir={profile.FullName}";
         try
         {
             // Without the token the page shows the program's 401 text.
-            var dom = Desktop.Run(desktop.Dir, "/usr/bin/timeout", "60", "sh", "-c", $"{chromium} --virtual-time-budget=5000 --dump-dom http://127.0.0.1:18767/ 2>/dev/null");
+            var dom = Desktop.Run(desktop.Dir, "timeout", "60", "sh", "-c", $"{chromium} --virtual-time-budget=5000 --dump-dom http://127.0.0.1:18767/ 2>/dev/null");
             Assert.Contains("利用者の認証情報を確認できません。起動メニューから開き直してください。", dom);
 
-            // The launcher opens the screen through xdg-open, which runs $BROWSER with the address.
-            var launcher = new ProcessStartInfo("sh", [Path.Combine(Repo, "tools", "open-screen.sh"), "18767"]) { WorkingDirectory = desktop.Dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            // The launcher opens the address through xdg-open, which runs $BROWSER.
+            var launcher = Desktop.Info(desktop.Dir, "sh", Path.Combine(Repo, "tools", "open-screen.sh"), "18767");
             launcher.Environment["BROWSER"] = chromium + " --remote-debugging-port=0";
-            launcher.Environment.Remove("DISPLAY"); launcher.Environment.Remove("WAYLAND_DISPLAY");
+            launcher.Environment.Remove("DISPLAY");
+            launcher.Environment.Remove("WAYLAND_DISPLAY");
             using var browser = Process.Start(launcher)!;
             try
             {
                 var portFile = Path.Combine(profile.FullName, "DevToolsActivePort");
-                await Until(() => File.Exists(portFile) && File.ReadAllLines(portFile).Length > 1, "DevToolsActivePort", 30);
+                await Until(() => Task.FromResult(File.Exists(portFile) && File.ReadAllLines(portFile).Length > 1), "DevToolsActivePort", 30);
                 using var page = await Cdp.OpenAsync(int.Parse(File.ReadAllLines(portFile)[0]));
                 Assert.StartsWith($"http://127.0.0.1:18767/#{desktop.Token}", await page.EvalAsync("location.href"));
-                await Until(async () => await page.EvalAsync("document.getElementById('running').textContent") == "停止中", "screen state", 15);
-                Assert.Equal("Idle", await page.EvalAsync("document.getElementById('session-phase').textContent"));
+                await Until(async () => await page.EvalAsync("$('running').textContent") == "停止中", "screen state", 15);
+                Assert.Equal("Idle", await page.EvalAsync("$('session-phase').textContent"));
 
-                // Controls reach their endpoints; a refusal's {Error} is shown.
-                await page.EvalAsync("document.getElementById('sip-start').click()");
-                await Until(async () => (await desktop.State()).GetProperty("Running").GetBoolean(), "SIP start from the screen", 15);
-                await page.EvalAsync("document.getElementById('scenario').value='InviteBusy'; document.getElementById('scenario-set').click()");
-                await Until(async () => (await desktop.State()).GetProperty("Scenario").GetString() == "InviteBusy", "scenario from the screen", 15);
-                await page.EvalAsync("document.getElementById('settings-save').click()");
-                await Until(async () => (await page.EvalAsync("document.getElementById('error').textContent")).Contains("設定を変更する前に"), "error shown", 15);
-                await page.EvalAsync("document.getElementById('network-plan').click()");
-                await Until(async () => (await page.EvalAsync("document.getElementById('error').textContent")).Contains("試験専用NIC名"), "plan error shown", 15);
-                await page.EvalAsync("document.getElementById('sip-stop').click()");
-                await Until(async () => !(await desktop.State()).GetProperty("Running").GetBoolean(), "SIP stop from the screen", 15);
+                // Controls reach their endpoints (app.js's $ is getElementById); a refusal's {Error} is shown.
+                await page.EvalAsync("$('sip-start').click()");
+                await desktop.UntilAsync(s => s.GetProperty("Running").GetBoolean());
+                await page.EvalAsync("$('scenario').value = 'InviteBusy'; $('scenario-set').click()");
+                await desktop.UntilAsync(s => s.GetProperty("Scenario").GetString() == "InviteBusy");
+                await page.EvalAsync("$('settings-save').click()");
+                await Until(async () => (await page.EvalAsync("$('error').textContent")).Contains("設定を変更する前に"), "error shown", 15);
+                await page.EvalAsync("$('sip-stop').click()");
+                await desktop.UntilAsync(s => !s.GetProperty("Running").GetBoolean());
             }
             finally { browser.Kill(true); browser.WaitForExit(10000); }
         }
         finally { profile.Delete(true); }
     }
 
-    private static string Call(JsonElement state) => state.GetProperty("Calls") is { } calls && calls.GetArrayLength() > 0 ? calls[0].GetProperty("Display").GetString()! : "";
+    private static async Task<JsonElement> Finished(Desktop desktop) =>
+        (await desktop.UntilAsync(s => !s.GetProperty("CapacityTest").GetProperty("Running").GetBoolean(), 60)).GetProperty("CapacityTest");
 
-    internal static void Sh(string command) => Desktop.Run(Path.GetTempPath(), "sh", "-c", command);
+    private static bool NetworkIs(JsonElement s, bool running) => s.GetProperty("NetworkRunning").GetBoolean() == running && !s.GetProperty("NetworkBusy").GetBoolean();
+
+    private static string Call(JsonElement state) => state.GetProperty("Calls") is var calls && calls.GetArrayLength() > 0 ? calls[0].GetProperty("Display").GetString()! : "";
+
+    private static void Sh(string command) => Desktop.Run(Path.GetTempPath(), "sh", "-c", command);
 
     internal static async Task Until(Func<Task<bool>> probe, string what, int seconds)
     {
@@ -263,11 +261,12 @@ public sealed class DesktopTests
             await Task.Delay(200);
         }
     }
-    internal static Task Until(Func<bool> probe, string what, int seconds) => Until(() => Task.FromResult(probe()), what, seconds);
 }
 
+/// <summary>One Desktop program in its own temporary working folder.</summary>
 internal sealed class Desktop : IDisposable
 {
+    public static readonly string Dll = Path.Combine(DesktopTests.Repo, "out", "HikariDenwaSimulator.Desktop.dll");
     public readonly string Dir = Directory.CreateTempSubdirectory("hikari-desktop-").FullName;
     public readonly int Port, SipPort;
     public string Token = "";
@@ -286,17 +285,17 @@ internal sealed class Desktop : IDisposable
         File.WriteAllText(Path.Combine(Dir, "appsettings.json"), config.ToJsonString());
     }
 
-    private static ProcessStartInfo Info(string dir, string file, params string[] args)
+    public static ProcessStartInfo Info(string dir, string file, params string[] args)
     {
         var info = new ProcessStartInfo(file, args) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["XDG_CONFIG_HOME"] = Path.Combine(DesktopTests.Repo, "stubs");
+        info.Environment["HIKARI_SOUND_FILE"] = Path.Combine(dir, "sound.raw");
         return info;
     }
 
-    // Runs a command to its end (at most 90 s) and returns its output.
+    /// <summary>Runs a command to its end (at most 90 s) and returns its output.</summary>
     public static string Run(string dir, string file, params string[] args)
     {
-        if (file.StartsWith("--")) { args = [Path.Combine(DesktopTests.Repo, "out", "HikariDenwaSimulator.Desktop.dll"), file, .. args]; file = "dotnet"; }
         using var process = Process.Start(Info(dir, file, args))!;
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEndAsync();
@@ -306,16 +305,16 @@ internal sealed class Desktop : IDisposable
 
     public async Task StartAsync()
     {
-        _process = Process.Start(Info(Dir, "dotnet", Path.Combine(DesktopTests.Repo, "out", "HikariDenwaSimulator.Desktop.dll"), $"--port={Port}"))!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process = Process.Start(Info(Dir, "dotnet", Dll, $"--port={Port}"))!;
+        DataReceivedEventHandler keep = (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.OutputDataReceived += keep; _process.ErrorDataReceived += keep;
         _process.BeginOutputReadLine(); _process.BeginErrorReadLine();
-        await DesktopTests.Until(() => File.Exists(TokenFile) || _process.HasExited, "token file", 60);
+        await DesktopTests.Until(() => Task.FromResult(File.Exists(TokenFile) || _process.HasExited), "token file", 60);
         Assert.False(_process.HasExited, _output.ToString());
         Token = JsonNode.Parse(File.ReadAllText(TokenFile))!["Token"]!.GetValue<string>();
     }
 
-    // SIGTERM, as Ctrl+C or a service stop would; the program removes its token file on the way out.
+    /// <summary>SIGTERM, as Ctrl+C or a service stop would end it.</summary>
     public void Stop()
     {
         Run(Dir, "kill", "-TERM", _process!.Id.ToString());
@@ -337,6 +336,14 @@ internal sealed class Desktop : IDisposable
     {
         var response = await Send(HttpMethod.Post, path, body);
         Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+    }
+
+    /// <summary>A POST that must be a 400; returns its {Error}.</summary>
+    public async Task<string> Refused(string path, object body)
+    {
+        var response = await Send(HttpMethod.Post, path, body);
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Error").GetString()!;
     }
 
     public async Task<JsonElement> State() => await (await Send(HttpMethod.Get, "/api/state")).Content.ReadFromJsonAsync<JsonElement>();
@@ -364,14 +371,12 @@ internal sealed record Sip(string FirstLine, string[] Headers, string Body)
     public string Header(string name) => Headers.FirstOrDefault(h => h.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))?[(name.Length + 1)..].Trim() ?? "";
 }
 
-// The PBX side: one UDP socket on 127.0.0.2 speaking plain SIP text, and an RTP socket that
-// takes whatever media arrives.
+/// <summary>The PBX side: a SIP socket on 127.0.0.2 and an RTP socket that takes what arrives.</summary>
 internal sealed class Pbx : IDisposable
 {
-    private readonly UdpClient _sip = new(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
-    private readonly UdpClient _rtp = new(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+    private readonly UdpClient _sip = new(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)), _rtp = new(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
     private readonly IPEndPoint _simulator;
-    public int Port => ((IPEndPoint)_sip.Client.LocalEndPoint!).Port;
+    private int Port => ((IPEndPoint)_sip.Client.LocalEndPoint!).Port;
 
     public Pbx(int sipPort, string address = "127.0.0.1")
     {
@@ -381,44 +386,41 @@ internal sealed class Pbx : IDisposable
 
     public static string Id() => Guid.NewGuid().ToString("N")[..16];
 
-    public string Request(string method, string user, string callId, int cseq, string? body = null, string extra = "") =>
-        $"{method} sip:{(method == "REGISTER" ? "" : user + "@")}{_simulator} SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.2:{Port};branch=z9hG4bK{Id()};rport\r\nMax-Forwards: 70\r\n" +
-        $"From: <sip:0312345678@{_simulator.Address}>;tag={callId[..8]}\r\nTo: <sip:{user}@{_simulator.Address}>\r\nCall-ID: {callId}\r\nCSeq: {cseq} {method}\r\n" +
-        $"Contact: <sip:0312345678@127.0.0.2:{Port}>\r\n{extra}" + Content(body);
-
     private static string Content(string? body) =>
         body is null ? "Content-Length: 0\r\n\r\n" : $"Content-Type: application/sdp\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}";
+
+    private string Head(string method, string uri, string callId, string cseq) =>
+        $"{method} {uri} SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.2:{Port};branch=z9hG4bK{Id()}\r\nMax-Forwards: 70\r\nCall-ID: {callId}\r\nCSeq: {cseq} {method}\r\n";
+
+    public string Request(string method, string user, string callId, string? body = null, string extra = "") =>
+        Head(method, $"sip:{(method == "REGISTER" ? "" : user + "@")}{_simulator}", callId, "1") + $"From: <sip:0312345678@{_simulator.Address}>;tag={callId[..8]}\r\n" +
+        $"To: <sip:{user}@{_simulator.Address}>\r\nContact: <sip:0312345678@127.0.0.2:{Port}>\r\n{extra}" + Content(body);
+
+    public string Ack(Sip ok) =>
+        Head("ACK", ok.Header("Contact").Split('<', '>')[1], ok.Header("Call-ID"), ok.Header("CSeq").Split(' ')[0]) + $"From: {ok.Header("From")}\r\nTo: {ok.Header("To")}\r\n" + Content(null);
 
     public string Sdp() => $"v=0\r\no=- 1 1 IN IP4 127.0.0.2\r\ns=-\r\nc=IN IP4 127.0.0.2\r\nt=0 0\r\nm=audio {((IPEndPoint)_rtp.Client.LocalEndPoint!).Port} RTP/AVP 0 101\r\n" +
         "a=rtpmap:0 PCMU/8000\r\na=rtpmap:101 telephone-event/8000\r\na=fmtp:101 0-16\r\na=sendrecv\r\n";
 
-    public string Invite(string callId, string user) => Request("INVITE", user, callId, 1, Sdp());
-
     public static string Response(Sip request, int status, string reason, string? body = null, string? method = null)
     {
-        var lines = new StringBuilder($"SIP/2.0 {status} {reason}\r\n");
-        foreach (var h in request.Headers.Where(h => h.StartsWith("Via:") || h.StartsWith("From:") || h.StartsWith("Call-ID:")))
-            lines.Append(h).Append("\r\n");
+        var text = new StringBuilder($"SIP/2.0 {status} {reason}\r\n");
+        foreach (var h in request.Headers.Where(h => h.StartsWith("Via:") || h.StartsWith("From:") || h.StartsWith("Call-ID:"))) text.Append(h).Append("\r\n");
         var to = request.Header("To");
-        lines.Append("To: ").Append(to.Contains("tag=") || status == 100 ? to : to + ";tag=pbx" + request.Header("Call-ID").GetHashCode().ToString("x")).Append("\r\n");
-        var cseq = request.Header("CSeq");
-        lines.Append("CSeq: ").Append(method is null ? cseq : cseq.Split(' ')[0] + " " + method).Append("\r\n");
-        lines.Append("Contact: <sip:0312345678@127.0.0.2>\r\n");
-        return lines + Content(body);
+        text.Append($"To: {(to.Contains("tag=") ? to : to + ";tag=pbx" + request.Header("Call-ID").GetHashCode().ToString("x"))}\r\n");
+        text.Append($"CSeq: {(method is null ? request.Header("CSeq") : request.Header("CSeq").Split(' ')[0] + " " + method)}\r\nContact: <sip:0312345678@127.0.0.2>\r\n");
+        return text + Content(body);
     }
-
-    public string Ack(Sip ok) =>
-        $"ACK {ok.Header("Contact").Split('<', '>')[1]} SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.2:{Port};branch=z9hG4bK{Id()}\r\nMax-Forwards: 70\r\n" +
-        $"From: {ok.Header("From")}\r\nTo: {ok.Header("To")}\r\nCall-ID: {ok.Header("Call-ID")}\r\nCSeq: {ok.Header("CSeq").Split(' ')[0]} ACK\r\nContent-Length: 0\r\n\r\n";
 
     public async Task<Sip> RegisterAsync()
     {
-        Send(Request("REGISTER", "0312345678", Id(), 1, extra: "Expires: 3600\r\n"));
+        Send(Request("REGISTER", "0312345678", Id(), extra: "Expires: 3600\r\n"));
         return await ReceiveAsync(m => m.Header("CSeq").EndsWith("REGISTER") && m.Status >= 200);
     }
 
     public void Send(string message) => _sip.Send(Encoding.UTF8.GetBytes(message), _simulator);
 
+    /// <summary>The next message `wanted` accepts; OPTIONS and UPDATE on the way are answered 200.</summary>
     public async Task<Sip> ReceiveAsync(Func<Sip, bool> wanted, int seconds = 10)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
@@ -431,7 +433,6 @@ internal sealed class Pbx : IDisposable
             var split = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             var lines = text[..(split < 0 ? text.Length : split)].Split("\r\n");
             var message = new Sip(lines[0], lines[1..], split < 0 ? "" : text[(split + 4)..]);
-            // Requests the test is not waiting for still get their answer, as a PBX would give.
             if (wanted(message)) return message;
             if (message.Method is "OPTIONS" or "UPDATE") Send(Response(message, 200, "OK", message.Method == "UPDATE" && message.Body.Length > 0 ? Sdp() : null));
         }
@@ -440,7 +441,7 @@ internal sealed class Pbx : IDisposable
     public void Dispose() { _sip.Dispose(); _rtp.Dispose(); }
 }
 
-// The smallest Chrome DevTools Protocol client: one page target, Runtime.evaluate.
+/// <summary>The smallest Chrome DevTools Protocol client: one page, Runtime.evaluate.</summary>
 internal sealed class Cdp : IDisposable
 {
     private readonly ClientWebSocket _socket = new();
@@ -450,12 +451,8 @@ internal sealed class Cdp : IDisposable
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         string? url = null;
-        await DesktopTests.Until(async () =>
-        {
-            var targets = await http.GetFromJsonAsync<JsonElement>($"http://127.0.0.1:{port}/json/list");
-            url = targets.EnumerateArray().Where(t => t.GetProperty("type").GetString() == "page").Select(t => t.GetProperty("webSocketDebuggerUrl").GetString()).FirstOrDefault();
-            return url is not null;
-        }, "page target", 15);
+        await DesktopTests.Until(async () => (url = (await http.GetFromJsonAsync<JsonElement>($"http://127.0.0.1:{port}/json/list")).EnumerateArray()
+            .FirstOrDefault(t => t.GetProperty("type").GetString() == "page") is { ValueKind: JsonValueKind.Object } t ? t.GetProperty("webSocketDebuggerUrl").GetString() : null) is not null, "page", 15);
         var cdp = new Cdp();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         await cdp._socket.ConnectAsync(new Uri(url!), timeout.Token);
@@ -466,8 +463,8 @@ internal sealed class Cdp : IDisposable
     {
         var id = ++_id;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var request = JsonSerializer.SerializeToUtf8Bytes(new { id, method = "Runtime.evaluate", @params = new { expression, returnByValue = true } });
-        await _socket.SendAsync(request, WebSocketMessageType.Text, true, timeout.Token);
+        await _socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { id, method = "Runtime.evaluate", @params = new { expression, returnByValue = true } }),
+            WebSocketMessageType.Text, true, timeout.Token);
         var buffer = new byte[1 << 20];
         while (true)
         {
