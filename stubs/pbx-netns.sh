@@ -91,6 +91,7 @@ SCRIPT
     for pid in $(ip netns pids "$ns" 2>/dev/null); do kill "$pid" 2>/dev/null || true; done
     ip netns del "$ns" 2>/dev/null || true
     rm -rf "$work" "/etc/netns/$ns"
+    rmdir /etc/netns /run/pbx-netns 2>/dev/null || true
     ;;
   *)
     sed -n '9,15s/^#  //p' "$0"; exit 2

@@ -79,14 +79,14 @@ internal static class Program
         var config = ConfigurationCheck.Load(Path.GetFullPath(path));
         var plan = LinuxNetworkPlan.Build(config);
         var addresses = string.Join("、", plan.Commands.Select(command => command.Arguments[3]));
-        Console.WriteLine($"[ネットワーク準備] {plan.InterfaceName}に{addresses}を追加して{what}。よろしければ start を入力してください。");
+        Console.WriteLine($"[ネットワーク準備] {plan.InterfaceName}（{addresses}）で{what}。よろしければ start を入力してください。");
         if (await NextLineAsync() != "start") throw new OperationCanceledException("開始が確認されなかったため、何も変更していません。");
         return config;
     }
 
     private static async Task<int> ApplyAsync(string path)
     {
-        var config = await ConfirmAsync(path, "試験網を準備します");
+        var config = await ConfirmAsync(path, "試験用アドレスを追加します");
         await new LinuxNetworkConfigurator(new IpCommandRunner()).ApplyAsync(config, Path.Combine(StateDirectory, "addresses.json"));
         Console.WriteLine("[ネットワーク準備] NICへ適用しました。network-revertで元に戻せます。");
         return 0;
@@ -98,6 +98,8 @@ internal static class Program
     private static async Task<int> ProvisionAsync(string path)
     {
         var config = await ConfirmAsync(path, "DHCPv4・DHCPv6・RA・番号情報照会を開始します");
+        // Services can bind only once duplicate address detection has finished on the NIC.
+        await new LinuxNetworkConfigurator(new IpCommandRunner()).WaitForServiceAddressesAsync(config);
         using var host = new LinuxProvisioningHost(config, Path.Combine(StateDirectory, "route.json"));
         var fault = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
         host.OnLog += Console.WriteLine;
@@ -119,7 +121,7 @@ internal static class Program
     /// </summary>
     private static async Task<int> SessionAsync(string path)
     {
-        var config = await ConfirmAsync(path, "自動開始します");
+        var config = await ConfirmAsync(path, "NICを準備して回線を自動開始します");
         static void Phase(string phase) => Console.WriteLine("[HIKARI-SESSION] " + JsonSerializer.Serialize(new { Phase = phase }));
         var lease = new NetworkSessionLease(new IpCommandRunner(), StateDirectory);
         using var signals = StopOnSignals(out var signalled);
