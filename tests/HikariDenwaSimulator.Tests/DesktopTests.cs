@@ -205,7 +205,8 @@ public sealed class DesktopTests
         using var desktop = new Desktop(18767, 15167);
         await desktop.StartAsync();
         var profile = Directory.CreateTempSubdirectory("hikari-chromium-");
-        var chromium = "/usr/bin/chromium --headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
+        // Chromium keeps its own files under XDG_CONFIG_HOME, which Info points at stubs/.
+        var chromium = $"env XDG_CONFIG_HOME={profile.FullName} /usr/bin/chromium --headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
             $"--disable-component-update --disable-sync --user-data-dir={profile.FullName}";
         try
         {
