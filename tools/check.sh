@@ -5,7 +5,7 @@ repo=$(cd "$(dirname "$0")/.." && pwd)
 cd "$repo"
 
 packages=(gcc libspandsp-dev libtiff-dev libmagickwand-6.q16-6 ghostscript libasound2 pkexec dbus polkitd
-  iproute2 sip-tester busybox isc-dhcp-client ndisc6 dnsutils curl chromium)
+  iproute2 sip-tester busybox isc-dhcp-client ndisc6 dnsutils curl chromium xdg-utils)
 missing=()
 for p in "${packages[@]}"; do dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then
