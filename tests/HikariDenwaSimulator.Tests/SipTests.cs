@@ -84,6 +84,10 @@ public sealed class SipTests
         Assert.StartsWith("SIP/2.0 404", pbx.Send(pbx.Register("0399999999", "r2", 1, 3600)).Expect("r2"));
         Assert.StartsWith("SIP/2.0 200", pbx.Send(pbx.Register("0312345678", "r1", 2, 0)).Expect("r1"));
         cli.Expect("status", "登録=False");
+        pbx.Send(pbx.Register("0312345679", "r5", 1, 1)).Expect("r5");
+        cli.Expect("status", "登録=True");
+        Thread.Sleep(1100);
+        cli.Expect("status", "登録=False");
         cli.Expect("scenario RegisterAuthFailure", "シナリオ: RegisterAuthFailure");
         Assert.StartsWith("SIP/2.0 403", pbx.Send(pbx.Register("0312345678", "r3", 1, 3600)).Expect("r3"));
         cli.Expect("status", "登録=False");
