@@ -316,8 +316,9 @@ public sealed class SipTests
         var (host, logged) = StartHost(15111, channels: 4);
         using var _ = host;
         using var pbx = new Pbx(15211, 15111);
-        var (ringingStates, callLists, info, capacity) = (new List<bool>(), 0, "", (int?)-1);
+        var (ringingStates, callStates, callLists, info, capacity) = (new List<bool>(), new List<bool>(), 0, "", (int?)-1);
         host.Calls.OnIncomingRingingStateChanged += ringingStates.Add;
+        host.Calls.OnCallStateChanged += active => { lock (callStates) callStates.Add(active); };
         host.Calls.OnInboundCallsChanged += _ => Interlocked.Increment(ref callLists);
         host.Calls.OnIncomingCallInfo += (dialed, caller, _) => info = dialed + "/" + caller;
         host.Calls.OnConcurrentTestResult += result => capacity = result;
@@ -331,6 +332,7 @@ public sealed class SipTests
         host.Calls.Hangup();
         pbx.Send(pbx.Reply(pbx.Expect("n1", "BYE "), 200));
         Assert.True(ringingStates.Contains(true) && !ringingStates[^1] && callLists >= 3);
+        Until(() => { lock (callStates) return callStates.Contains(true) && !callStates[^1]; }, "call state events");
 
         host.Calls.HangupVoiceTestCall();
         host.Calls.HangupFaxTestCall();
