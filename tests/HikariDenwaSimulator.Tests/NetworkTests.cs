@@ -68,10 +68,10 @@ public sealed class NetworkTests
             Folder = Directory.CreateTempSubdirectory("hikari-net-").FullName;
             var json = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "appsettings.template.json")))!.AsObject();
             foreach (var (name, value) in new (string, JsonNode)[] {
-                ("ListenAddress", "10.77.0.1"), ("DhcpSimulatorAddress", "10.77.0.1"), ("DhcpOfferedClientAddress", "10.77.0.2"),
-                ("DhcpHgwManagementUrl", "http://10.77.0.1/"), ("DhcpClasslessStaticRoutes", new JsonArray("10.78.0.0/16 10.77.0.1")),
+                ("ListenAddress", "10.97.0.1"), ("DhcpSimulatorAddress", "10.97.0.1"), ("DhcpOfferedClientAddress", "10.97.0.2"),
+                ("DhcpHgwManagementUrl", "http://10.97.0.1/"), ("DhcpClasslessStaticRoutes", new JsonArray("10.98.0.0/16 10.97.0.1")),
                 ("Dhcpv6Enabled", true), ("Dhcpv6DelegatedPrefix", "2001:db8:1200:100::"), ("Dhcpv6DelegatedPrefixLength", 56),
-                ("Dhcpv6DomainSearchSuffixes", new JsonArray("example.jp")), ("RaLocalAddress", "2001:db8:77::1"),
+                ("Dhcpv6DomainSearchSuffixes", new JsonArray("example.jp")), ("RaLocalAddress", "2001:db8:97::1"),
                 ("NumberInfoHostName", "numinfo.example.jp"), ("VersionInfoHostName", "version.example.jp"), ("NetworkInterfaceName", Nic) })
                 json[name] = value;
             edit?.Invoke(json);
@@ -163,25 +163,25 @@ public sealed class NetworkTests
         provision.Next(l => l.Contains("[プロビジョニング]"));
 
         var lease = pbx.Script("dhcp4", pbx.Ns);
-        Assert.Contains("ip=10.77.0.2 subnet=255.255.255.0 lease=3600 serverid=10.77.0.1 domain=ntt-east.ne.jp", lease);
-        Assert.Contains("option120 sipsrv=10.77.0.1", lease);
-        Assert.Contains("option121 staticroutes=10.78.0.0/16 10.77.0.1", lease);
-        Assert.Contains("option224 tel=0312345678,0312345679;url=http://10.77.0.1/", lease);
+        Assert.Contains("ip=10.97.0.2 subnet=255.255.255.0 lease=3600 serverid=10.97.0.1 domain=ntt-east.ne.jp", lease);
+        Assert.Contains("option120 sipsrv=10.97.0.1", lease);
+        Assert.Contains("option121 staticroutes=10.98.0.0/16 10.97.0.1", lease);
+        Assert.Contains("option224 tel=0312345678,0312345679;url=http://10.97.0.1/", lease);
 
-        Assert.Contains($"prefix={Prefix} dns=2001:db8:77::1 search=example.jp.", pbx.Script("dhcp6", pbx.Ns));
+        Assert.Contains($"prefix={Prefix} dns=2001:db8:97::1 search=example.jp.", pbx.Script("dhcp6", pbx.Ns));
         var pbxLinkLocal = Run("ip", "-n", pbx.Ns, "-6", "-o", "addr", "show", "dev", "pbx0", "scope", "link").Output.Split(' ', StringSplitOptions.RemoveEmptyEntries)[3].Split('/')[0];
         Until(() => Run("ip", "-6", "route", "show", Prefix, "dev", pbx.Nic).Output.Contains("via " + pbxLinkLocal), "route via the PBX");
 
-        Assert.Matches(@"Prefix\s*:\s*2001:db8:77::/64", pbx.Script("ra", pbx.Ns));
-        var info = pbx.Script("info", pbx.Ns, "2001:db8:77::1", "numinfo.example.jp", "version.example.jp");
-        Assert.Matches(@"numinfo\.example\.jp AAAA 2001:db8:77::1\n0312345678\r\n0312345679\r\n", info);
-        Assert.Matches(@"version\.example\.jp AAAA 2001:db8:77::1\nHikariDenwaSimulator \d", info);
+        Assert.Matches(@"Prefix\s*:\s*2001:db8:97::/64", pbx.Script("ra", pbx.Ns));
+        var info = pbx.Script("info", pbx.Ns, "2001:db8:97::1", "numinfo.example.jp", "version.example.jp");
+        Assert.Matches(@"numinfo\.example\.jp AAAA 2001:db8:97::1\n0312345678\r\n0312345679\r\n", info);
+        Assert.Matches(@"version\.example\.jp AAAA 2001:db8:97::1\nHikariDenwaSimulator \d", info);
 
         provision.Send("stop");
         Assert.Equal(0, provision.Exit());
         Assert.Equal("", Run("ip", "-6", "route", "show", Prefix).Output.Trim());
         // The withdrawing advertisement takes the prefix off the PBX.
-        Until(() => !Run("ip", "-n", pbx.Ns, "-6", "route", "show", "2001:db8:77::/64").Output.Contains("pbx0"), "prefix withdrawn");
+        Until(() => !Run("ip", "-n", pbx.Ns, "-6", "route", "show", "2001:db8:97::/64").Output.Contains("pbx0"), "prefix withdrawn");
         Run(Dotnet, Cli, "network-revert");
         // Only the kernel's link-local is left: the simulator never configured itself from its own RA.
         Assert.Matches(@"^\S+\s+UP\s+fe80::\S+/64$", pbx.State());
@@ -193,7 +193,7 @@ public sealed class NetworkTests
         using var pbx = new Pbx(linkUp: true);
         var before = pbx.State();
         using (var apply = new Helper("network-apply", pbx.Config)) { Confirm(apply); Assert.Equal(0, apply.Exit()); }
-        Assert.Contains("10.77.0.1/24 2001:db8:77::1/64", pbx.State());
+        Assert.Contains("10.97.0.1/24 2001:db8:97::1/64", pbx.State());
         var (code, output) = Run(Dotnet, Cli, "network-revert");
         Assert.True(code == 0, output);
         Assert.Equal(before, pbx.State());
@@ -222,7 +222,7 @@ public sealed class NetworkTests
         Assert.Equal(["WaitingForLink", "PreparingNetwork", "Prepared"], new[] { session.Phase(), session.Phase(), session.Phase() });
         session.Send("sip-ready");
         Assert.Equal("Ready", session.Phase());
-        Assert.Contains("ip=10.77.0.2", pbx.Script("dhcp4", pbx.Ns));
+        Assert.Contains("ip=10.97.0.2", pbx.Script("dhcp4", pbx.Ns));
         session.Close();
         Assert.Equal(["Restoring", "Restored"], new[] { session.Phase(), session.Phase() });
         Assert.Equal(0, session.Exit());
@@ -246,7 +246,7 @@ public sealed class NetworkTests
     [Fact]
     public void Provision_WithABadStaticRoute_FailsWithOneLine()
     {
-        using var pbx = new Pbx(linkUp: true, json => json["DhcpClasslessStaticRoutes"] = new JsonArray("10.78.0.0 10.77.0.1"));
+        using var pbx = new Pbx(linkUp: true, json => json["DhcpClasslessStaticRoutes"] = new JsonArray("10.98.0.0 10.97.0.1"));
         using (var apply = new Helper("network-apply", pbx.Config)) { Confirm(apply); Assert.Equal(0, apply.Exit()); }
         using var provision = new Helper("provision", pbx.Config);
         Confirm(provision);
@@ -258,10 +258,10 @@ public sealed class NetworkTests
     public void Interfaces_ListsEachNicWithItsAddresses()
     {
         using var pbx = new Pbx(linkUp: true);
-        Run("ip", "address", "add", "10.77.0.1/24", "dev", pbx.Nic);
+        Run("ip", "address", "add", "10.97.0.1/24", "dev", pbx.Nic);
         var (code, output) = Run(Dotnet, Cli, "interfaces");
         Assert.Equal(0, code);
-        Assert.Matches($@"(?m)^{pbx.Nic} 10\.77\.0\.1 fe80::\S+$", output);
+        Assert.Matches($@"(?m)^{pbx.Nic} 10\.97\.0\.1 fe80::\S+$", output);
         Assert.Contains("lo 127.0.0.1 ::1", output);
     }
 
@@ -321,7 +321,7 @@ public sealed class NetworkTests
         desktop.Post("/api/session/start", File.ReadAllText(pbx.Config));
         desktop.Until(s => (string)s["Session"]!["Phase"]! is "Ready" or "Failed", "Ready");
         Assert.True((bool)desktop.Get("/api/state")["Running"]!);
-        Assert.Contains("ip=10.77.0.2", pbx.Script("dhcp4", pbx.Ns));
+        Assert.Contains("ip=10.97.0.2", pbx.Script("dhcp4", pbx.Ns));
         desktop.Post("/api/session/stop");
         var state = desktop.Until(s => (string)s["Session"]!["Phase"]! is "Stopped" or "Failed", "Stopped");
         Assert.Equal("Stopped", (string)state["Session"]!["Phase"]!);
@@ -350,7 +350,7 @@ public sealed class NetworkTests
             Assert.DoesNotContain(state["Logs"]!.AsArray(), l => ((string)l!).Contains("操作に失敗しました"));
         }
         Operate("apply");
-        Assert.Contains("10.77.0.1/24 2001:db8:77::1/64", pbx.State());
+        Assert.Contains("10.97.0.1/24 2001:db8:97::1/64", pbx.State());
         Operate("start");
         Assert.True((bool)desktop.Get("/api/state")["NetworkRunning"]!);
         Assert.Contains($"prefix={Prefix}", pbx.Script("dhcp6", pbx.Ns));
