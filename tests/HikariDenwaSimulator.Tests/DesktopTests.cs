@@ -244,6 +244,52 @@ public sealed class DesktopTests
         finally { profile.Delete(true); }
     }
 
+    [Fact]
+    public async Task FaxOriginalIsUploadedClearedSentAndReceived()
+    {
+        using var desktop = new Desktop(18768, 15168);
+        await desktop.StartAsync();
+        Assert.Equal("[]", await (await desktop.Send(HttpMethod.Get, "/api/fax/received")).Content.ReadAsStringAsync());
+        await Upload(desktop, "png16m", ".png", 1);
+        Assert.Equal(("original.png", 1), Fax(await desktop.State()));
+        await desktop.Post("/api/fax/clear");
+        Assert.Equal((null, 0), Fax(await desktop.State()));
+        await Upload(desktop, "pdfwrite", ".pdf", 2);
+
+        // The PBX's registration points at the simulator's own fax number, so its own receiver answers.
+        await desktop.Post("/api/start");
+        using var pbx = new Pbx(desktop.SipPort);
+        Assert.Equal(200, (await pbx.RegisterAsync($"sip:0698765433@127.0.0.1:{desktop.SipPort}")).Status);
+        await desktop.Post("/api/fax/send", new { Destination = "0312345678", Caller = "0311112222" });
+        await desktop.UntilAsync(s => s.GetProperty("Logs").EnumerateArray().Any(l => l.GetString()!.Contains("受信完了。2ページ受信")), 90);
+        var names = await (await desktop.Send(HttpMethod.Get, "/api/fax/received")).Content.ReadFromJsonAsync<string[]>();
+        Assert.EndsWith("_0311112222.tif", Assert.Single(names!));
+
+        var download = await desktop.Send(HttpMethod.Get, "/api/fax/received/" + names![0]);
+        Assert.Equal("image/tiff", download.Content.Headers.ContentType?.MediaType);
+        var tiff = Path.Combine(desktop.Dir, "download.tif");
+        File.WriteAllBytes(tiff, await download.Content.ReadAsByteArrayAsync());
+        Assert.Equal(2, FaxTests.LibTiff.ReadPages(tiff).Count);
+        Assert.Equal(HttpStatusCode.BadRequest, (await desktop.Send(HttpMethod.Get, "/api/fax/received/x.txt")).StatusCode);
+        desktop.Stop(); // a graceful stop deletes the kept upload
+    }
+
+    /// <summary>Renders numbered pages from PostScript with gs (as FaxTests does) and uploads them.</summary>
+    private static async Task Upload(Desktop desktop, string device, string extension, int pages)
+    {
+        var ps = Path.Combine(desktop.Dir, "original.ps");
+        File.WriteAllText(ps, "%!PS\n<< /PageSize [200 100] >> setpagedevice /Helvetica findfont 40 scalefont setfont\n" +
+            string.Concat(Enumerable.Range(1, pages).Select(p => $"10 30 moveto (FAX {p}) show showpage\n")));
+        var original = Path.Combine(desktop.Dir, "original" + extension);
+        Desktop.Run(desktop.Dir, "/usr/bin/gs", "-q", "-dSAFER", "-dBATCH", "-dNOPAUSE", "-r72", "-sDEVICE=" + device, "-sOutputFile=" + original, ps);
+        using var form = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(original)), "document", Path.GetFileName(original) } };
+        var response = await desktop.Send(HttpMethod.Post, "/api/fax/document", edit: r => r.Content = form);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        Assert.Equal(pages, (await desktop.State()).GetProperty("FaxPages").GetInt32());
+    }
+
+    private static (string?, int) Fax(JsonElement s) => (s.GetProperty("FaxDocumentName").GetString(), s.GetProperty("FaxPages").GetInt32());
+
     private static async Task<JsonElement> Finished(Desktop desktop) =>
         (await desktop.UntilAsync(s => !s.GetProperty("CapacityTest").GetProperty("Running").GetBoolean(), 60)).GetProperty("CapacityTest");
 
@@ -413,9 +459,10 @@ internal sealed class Pbx : IDisposable
         return text + Content(body);
     }
 
-    public async Task<Sip> RegisterAsync()
+    public async Task<Sip> RegisterAsync(string? contact = null)
     {
-        Send(Request("REGISTER", "0312345678", Id(), extra: "Expires: 3600\r\n"));
+        var register = Request("REGISTER", "0312345678", Id(), extra: "Expires: 3600\r\n");
+        Send(contact is null ? register : register.Replace($"<sip:0312345678@127.0.0.2:{Port}>", $"<{contact}>"));
         return await ReceiveAsync(m => m.Header("CSeq").EndsWith("REGISTER") && m.Status >= 200);
     }
 

@@ -155,7 +155,7 @@ public sealed class FaxTests : IDisposable
     }
 
     /// <summary>Reads each page of a TIFF through libtiff: size, resolution, compression, black pixels.</summary>
-    private static class LibTiff
+    internal static class LibTiff
     {
         private const string Lib = "libtiff.so.6";
         [DllImport(Lib)] private static extern nint TIFFOpen(string path, string mode);
