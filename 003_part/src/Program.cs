@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Channels;
 using HikariDenwaSimulator;
@@ -105,9 +104,8 @@ internal static class Program
         host.OnLog += Console.WriteLine;
         host.OnFault += error => fault.TrySetResult(error);
         var coordinator = new NetworkOperationCoordinator(_ => { host.Start(); return host.IsRunning; }, host.Dispose);
-        using var signals = StopOnSignals(out var stopped);
         if (!await coordinator.StartAsync(false, CancellationToken.None)) throw new IOException("回線サービスを開始できませんでした。");
-        var input = Task.Run(async () => { while (await NextLineAsync(stopped) is { } line && line != "stop") { } }, CancellationToken.None);
+        var input = Task.Run(async () => { while (await NextLineAsync() is { } line && line != "stop") { } }, CancellationToken.None);
         var ended = await Task.WhenAny(input, fault.Task);
         await coordinator.StopAsync();
         Console.WriteLine("[プロビジョニング停止] 回線サービスを停止しました。");
@@ -117,15 +115,14 @@ internal static class Program
 
     /// <summary>
     /// The automatic session's helper: prepares the NIC, waits for "sip-ready", starts the
-    /// services, and at the end of stdin, a signal or a fault stops them and restores the NIC.
+    /// services, and at the end of stdin or on a fault stops them and restores the NIC.
     /// </summary>
     private static async Task<int> SessionAsync(string path)
     {
         var config = await ConfirmAsync(path, "NICを準備して回線を自動開始します");
         static void Phase(string phase) => Console.WriteLine("[HIKARI-SESSION] " + JsonSerializer.Serialize(new { Phase = phase }));
         var lease = new NetworkSessionLease(new IpCommandRunner(), StateDirectory);
-        using var signals = StopOnSignals(out var signalled);
-        using var stop = CancellationTokenSource.CreateLinkedTokenSource(signalled);
+        using var stop = new CancellationTokenSource();
         var sipReady = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         // The Desktop closes stdin to stop, at any step.
         _ = Task.Run(async () =>
@@ -170,22 +167,5 @@ internal static class Program
             Fail(failures.Count == 1 ? failures[0] : new AggregateException("回線の自動開始・終了で問題が発生しました。", failures));
             return 1;
         }
-    }
-
-    /// <summary>
-    /// SIGTERM, SIGINT and SIGHUP end the run the way "stop" does, so the NIC is still restored.
-    /// </summary>
-    private static IDisposable StopOnSignals(out CancellationToken token)
-    {
-        var source = new CancellationTokenSource();
-        token = source.Token;
-        var registrations = new[] { PosixSignal.SIGTERM, PosixSignal.SIGINT, PosixSignal.SIGHUP }
-            .Select(signal => PosixSignalRegistration.Create(signal, context => { context.Cancel = true; source.Cancel(); })).ToArray();
-        return new Registrations(registrations, source);
-    }
-
-    private sealed class Registrations(PosixSignalRegistration[] registrations, CancellationTokenSource source) : IDisposable
-    {
-        public void Dispose() { foreach (var registration in registrations) registration.Dispose(); source.Dispose(); }
     }
 }
