@@ -154,7 +154,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void Provision_GivesThePbxItsLeaseDelegatedPrefixRaAndNumberInfo()
+    public void ProvisionGivesThePbxItsLeaseDelegatedPrefixRaAndNumberInfo()
     {
         using var pbx = new Pbx(linkUp: true);
         using (var apply = new Helper("network-apply", pbx.Config)) { Confirm(apply); Assert.Equal(0, apply.Exit()); }
@@ -188,7 +188,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void NetworkApplyAndRevert_LeaveTheNicAsItWas()
+    public void NetworkApplyAndRevertLeaveTheNicAsItWas()
     {
         using var pbx = new Pbx(linkUp: true);
         var before = pbx.State();
@@ -200,7 +200,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void NetworkApply_WithoutStart_ChangesNothing()
+    public void NetworkApplyWithoutStartChangesNothing()
     {
         using var pbx = new Pbx(linkUp: true);
         var before = pbx.State();
@@ -213,7 +213,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void NetworkSession_ReportsEachPhaseAndRestoresTheNic()
+    public void NetworkSessionReportsEachPhaseAndRestoresTheNic()
     {
         using var pbx = new Pbx(linkUp: false);
         var before = pbx.State();
@@ -230,7 +230,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void NetworkSession_StdinClosedBeforeSipReady_StillRestores()
+    public void NetworkSessionStdinClosedBeforeSipReadyStillRestores()
     {
         using var pbx = new Pbx(linkUp: false);
         var before = pbx.State();
@@ -244,7 +244,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void Provision_WithABadStaticRoute_FailsWithOneLine()
+    public void ProvisionWithABadStaticRouteFailsWithOneLine()
     {
         using var pbx = new Pbx(linkUp: true, json => json["DhcpClasslessStaticRoutes"] = new JsonArray("10.98.0.0 10.97.0.1"));
         using (var apply = new Helper("network-apply", pbx.Config)) { Confirm(apply); Assert.Equal(0, apply.Exit()); }
@@ -255,7 +255,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void Interfaces_ListsEachNicWithItsAddresses()
+    public void InterfacesListsEachNicWithItsAddresses()
     {
         using var pbx = new Pbx(linkUp: true);
         Run("ip", "address", "add", "10.97.0.1/24", "dev", pbx.Nic);
@@ -313,7 +313,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void Desktop_AutomaticStartAndStop_GoThroughEveryPhaseAndRestoreTheNic()
+    public void DesktopAutomaticStartAndStopGoThroughEveryPhaseAndRestoreTheNic()
     {
         using var pbx = new Pbx(linkUp: false);
         using var desktop = new Desktop(pbx);
@@ -335,7 +335,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void Desktop_ManualNetworkOperations_ApplyStartStopRevert()
+    public void DesktopManualNetworkOperationsApplyStartStopRevert()
     {
         using var pbx = new Pbx(linkUp: true);
         using var desktop = new Desktop(pbx);

@@ -75,7 +75,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Registration_scenarios_through_the_sip_console()
+    public void RegistrationScenariosThroughTheSipConsole()
     {
         using var cli = new Cli(15101);
         using var pbx = new Pbx(15201, 15101);
@@ -96,7 +96,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Incoming_call_rings_is_answered_held_and_hung_up_through_the_sip_console()
+    public void IncomingCallRingsIsAnsweredHeldAndHungUpThroughTheSipConsole()
     {
         using var cli = new Cli(15102);
         using var pbx = new Pbx(15202, 15102);
@@ -134,7 +134,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Dial_rules_refuse_unknown_and_short_numbers_and_strip_prefixes()
+    public void DialRulesRefuseUnknownAndShortNumbersAndStripPrefixes()
     {
         var (host, logged) = StartHost(15103);
         using var _ = host;
@@ -151,7 +151,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Fault_scenarios_shape_the_incoming_call()
+    public void FaultScenariosShapeTheIncomingCall()
     {
         var (host, _) = StartHost(15104);
         using var _h = host;
@@ -181,7 +181,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Telephone_event_is_left_out_for_a_peer_without_it()
+    public void TelephoneEventIsLeftOutForAPeerWithoutIt()
     {
         var (host, _) = StartHost(15105);
         using var _h = host;
@@ -194,7 +194,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Contract_channel_limit_refuses_calls_and_test_calls()
+    public void ContractChannelLimitRefusesCallsAndTestCalls()
     {
         var (host, logged) = StartHost(15106, channels: 1);
         using var _ = host;
@@ -208,7 +208,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Test_call_to_the_pbx_carries_identity_and_plays_ringback_then_busy_tone()
+    public void TestCallToThePbxCarriesIdentityAndPlaysRingbackThenBusyTone()
     {
         var (host, logged) = StartHost(15107);
         using var _ = host;
@@ -235,7 +235,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Self_dial_loops_back_to_the_pbx_and_relays_rtp()
+    public void SelfDialLoopsBackToThePbxAndRelaysRtp()
     {
         var (host, _) = StartHost(15108);
         using var _h = host;
@@ -264,7 +264,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Session_timers_answer_update_refresh_and_expire()
+    public void SessionTimersAnswerUpdateRefreshAndExpire()
     {
         var (host, _) = StartHost(15109);
         using var _h = host;
@@ -311,7 +311,7 @@ public sealed class SipTests
     }
 
     [Fact]
-    public void Calls_no_program_reaches_do_what_they_say()
+    public void CallsNoProgramReachesDoWhatTheySay()
     {
         var (host, logged) = StartHost(15111, channels: 4);
         using var _ = host;
