@@ -117,8 +117,7 @@ public sealed class LinuxTonePlayer : IDisposable
         using (device)
         {
             using var timing = LinuxAudioTiming.EnterLowSlack();
-            var clock = Stopwatch.StartNew();
-            long nextTick = 0;
+            var pacer = new FramePacer(FrameMilliseconds);
             var offset = 0;
             var block = new short[SamplesPerFrame];
             try
@@ -133,14 +132,8 @@ public sealed class LinuxTonePlayer : IDisposable
 
                     device.WriteAsync(block, token).AsTask().GetAwaiter().GetResult();
                     // The device may not block (a file or null device), so each 20 ms block waits
-                    // for its deadline. A stall of more than 100 ms restarts the schedule.
-                    nextTick += FrameMilliseconds;
-                    var wait = nextTick - clock.ElapsedMilliseconds;
-                    if (wait < -100)
-                    {
-                        nextTick = clock.ElapsedMilliseconds;
-                    }
-                    else if (wait > 0 && token.WaitHandle.WaitOne((int)wait))
+                    // for its deadline.
+                    if (!pacer.WaitNext(token))
                     {
                         return;
                     }

@@ -104,20 +104,11 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
     private void Run(CancellationToken token)
     {
         using var timing = LinuxAudioTiming.EnterLowSlack();
-        var clock = Stopwatch.StartNew();
-        long nextTick = 0;
+        var pacer = new FramePacer(FrameMilliseconds);
         var offset = 0;
         while (!token.IsCancellationRequested)
         {
-            // Deadlines accumulate from the start, so timing errors do not add up. After a stall
-            // of more than 100 ms the schedule restarts from now instead of sending a burst.
-            nextTick += FrameMilliseconds;
-            var wait = nextTick - clock.ElapsedMilliseconds;
-            if (wait < -100)
-            {
-                nextTick = clock.ElapsedMilliseconds;
-            }
-            else if (wait > 0 && token.WaitHandle.WaitOne((int)wait))
+            if (!pacer.WaitNext(token))
             {
                 return;
             }
@@ -187,5 +178,33 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
         }
 
         CloseAudio().GetAwaiter().GetResult();
+    }
+}
+
+/// <summary>
+/// Paces a loop to one frame per interval for the project's own players, whose devices may not
+/// block. Deadlines accumulate from the start, so timing errors do not add up; after a stall of
+/// more than 100 ms the schedule restarts from now instead of sending a burst.
+/// </summary>
+internal sealed class FramePacer(int frameMilliseconds)
+{
+    private readonly Stopwatch _clock = Stopwatch.StartNew();
+    private long _nextTick;
+
+    /// <summary>Waits for the next frame's deadline; false when the token was cancelled meanwhile.</summary>
+    public bool WaitNext(CancellationToken token)
+    {
+        _nextTick += frameMilliseconds;
+        var wait = _nextTick - _clock.ElapsedMilliseconds;
+        if (wait < -100)
+        {
+            _nextTick = _clock.ElapsedMilliseconds;
+        }
+        else if (wait > 0 && token.WaitHandle.WaitOne((int)wait))
+        {
+            return false;
+        }
+
+        return true;
     }
 }
