@@ -711,18 +711,20 @@ namespace SIPSorcery.SIP.App
             ok.Header.Allow = AllowedMethods;
             ok.Header.ContentType = "application/sdp";
             ok.Body = body;
-            _transport.SendResponseAsync(ok, false);
-
-            if (held is null) return;
-            bool changed;
-            lock (_gate)
+            // The hold change is raised before the 200 goes out, so the peer that sees the 200
+            // finds the call already in its new state.
+            if (held is not null)
             {
-                changed = _remoteHold != held.Value;
-                _remoteHold = held.Value;
+                bool changed;
+                lock (_gate)
+                {
+                    changed = _remoteHold != held.Value;
+                    _remoteHold = held.Value;
+                }
+                if (changed && held.Value) RemotePutOnHold?.Invoke();
+                else if (changed) RemoteTookOffHold?.Invoke();
             }
-            if (!changed) return;
-            if (held.Value) RemotePutOnHold?.Invoke();
-            else RemoteTookOffHold?.Invoke();
+            _transport.SendResponseAsync(ok, false);
         }
     }
 }

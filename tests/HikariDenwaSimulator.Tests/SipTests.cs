@@ -379,7 +379,8 @@ public sealed class SipTests
             int start;
             lock (_lines) start = _lines.Count;
             Send(command);
-            Until(() => Lines(start).Any(l => l.Contains(text)), $"'{text}' after {command}; got: {string.Join(" | ", Lines(start))}");
+            try { Until(() => Lines(start).Any(l => l.Contains(text)), text); }
+            catch (Xunit.Sdk.XunitException) { throw new Xunit.Sdk.XunitException($"timed out: '{text}' after {command}; got: {string.Join(" | ", Lines(start))}"); }
             Thread.Sleep(100);
             return Lines(start);
         }
