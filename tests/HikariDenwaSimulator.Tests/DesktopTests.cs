@@ -225,7 +225,8 @@ public sealed class DesktopTests
                 var portFile = Path.Combine(profile.FullName, "DevToolsActivePort");
                 await Until(() => Task.FromResult(File.Exists(portFile) && File.ReadAllLines(portFile).Length > 1), "DevToolsActivePort", 30);
                 using var page = await Cdp.OpenAsync(int.Parse(File.ReadAllLines(portFile)[0]));
-                Assert.StartsWith($"http://127.0.0.1:18767/#{desktop.Token}", await page.EvalAsync("location.href"));
+                // The page target may still be about:blank when the DevTools port is published.
+                await Until(async () => (await page.EvalAsync("location.href")).StartsWith($"http://127.0.0.1:18767/#{desktop.Token}"), "launcher's address", 15);
                 await Until(async () => await page.EvalAsync("$('running').textContent") == "停止中", "screen state", 15);
                 Assert.Equal("Idle", await page.EvalAsync("$('session-phase').textContent"));
 
