@@ -4,7 +4,7 @@ set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 cd "$repo"
 
-packages=(gcc libspandsp-dev libtiff-dev libmagickwand-6.q16-6 ghostscript libasound2 pkexec dbus polkitd
+packages=(gcc libspandsp-dev libtiff-dev libmagickwand-6.q16-6 ghostscript libasound2 pkexec dbus polkitd procps
   iproute2 sip-tester busybox isc-dhcp-client ndisc6 dnsutils curl chromium xdg-utils)
 missing=()
 for p in "${packages[@]}"; do dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || missing+=("$p"); done
@@ -26,7 +26,8 @@ dotnet publish 001_Desktop/HikariDenwaSimulator.Desktop.csproj -c Release -o out
 dotnet publish 003_part/HikariDenwaSimulator.Linux.csproj -c Release -o out/cli --nologo -v q
 
 # What the tests need running: the system bus and polkit for pkexec.
-if ! pgrep -x dbus-daemon >/dev/null; then mkdir -p /run/dbus; dbus-daemon --system --fork; fi
+# A pid file left by a bus that no longer runs keeps dbus-daemon from starting.
+if ! pgrep -x dbus-daemon >/dev/null; then mkdir -p /run/dbus; rm -f /run/dbus/pid; dbus-daemon --system --fork; fi
 pgrep -x polkitd >/dev/null || (/usr/lib/polkit-1/polkitd --no-debug >/dev/null 2>&1 &)
 
 export XDG_CONFIG_HOME="$repo/stubs"
