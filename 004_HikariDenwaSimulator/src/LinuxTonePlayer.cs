@@ -15,9 +15,8 @@ public sealed class LinuxTonePlayer : IDisposable
 
     private readonly Stream _stream;
     private readonly object _gate = new();
+    private readonly ToneThread _thread = new("LinuxTonePlayer");
     private short[]? _samples;
-    private Thread? _thread;
-    private CancellationTokenSource? _cts;
     private bool _disposed;
 
     public LinuxTonePlayer(Stream stream)
@@ -99,16 +98,11 @@ public sealed class LinuxTonePlayer : IDisposable
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
             var samples = _samples ?? throw new InvalidOperationException("先にLoadしてください。");
-            if (_thread is not null)
+            _thread.Start(() =>
             {
-                return;
-            }
-
-            var device = LinuxPcmDevices.Open(false, null);
-            var cts = new CancellationTokenSource();
-            _cts = cts;
-            _thread = new Thread(() => Run(device, samples, cts.Token)) { IsBackground = true, Name = "LinuxTonePlayer" };
-            _thread.Start();
+                var device = LinuxPcmDevices.Open(false, null);
+                return token => Run(device, samples, token);
+            });
         }
     }
 
@@ -151,22 +145,7 @@ public sealed class LinuxTonePlayer : IDisposable
     }
 
     /// <summary>Stops playback and waits for the device to be closed.</summary>
-    public void Stop()
-    {
-        Thread? thread;
-        CancellationTokenSource? cts;
-        lock (_gate)
-        {
-            thread = _thread;
-            cts = _cts;
-            _thread = null;
-            _cts = null;
-        }
-
-        cts?.Cancel();
-        thread?.Join();
-        cts?.Dispose();
-    }
+    public void Stop() => _thread.Stop();
 
     /// <summary>Stops playback. The stream belongs to the caller and is not disposed.</summary>
     public void Dispose()

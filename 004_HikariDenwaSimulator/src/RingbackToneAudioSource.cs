@@ -19,8 +19,7 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
     /// <summary>The whole cycle encoded once; frames are slices of it.</summary>
     private readonly byte[] _encodedCycle;
     private readonly object _gate = new();
-    private Thread? _thread;
-    private CancellationTokenSource? _cts;
+    private readonly ToneThread _thread = new("RingbackToneAudioSource");
     private volatile bool _paused;
     private bool _disposed;
 
@@ -87,15 +86,7 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            if (_thread is not null)
-            {
-                return Task.CompletedTask;
-            }
-
-            var cts = new CancellationTokenSource();
-            _cts = cts;
-            _thread = new Thread(() => Run(cts.Token)) { IsBackground = true, Name = "RingbackToneAudioSource" };
-            _thread.Start();
+            _thread.Start(() => Run);
         }
 
         return Task.CompletedTask;
@@ -148,25 +139,7 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
     /// <summary>Stops the tone and waits for its thread, so no frame follows the returned task.</summary>
     public Task CloseAudio()
     {
-        Thread? thread;
-        CancellationTokenSource? cts;
-        lock (_gate)
-        {
-            thread = _thread;
-            cts = _cts;
-            _thread = null;
-            _cts = null;
-        }
-
-        cts?.Cancel();
-        // A close from the tone's own thread (an event handler) must not wait for itself; its
-        // token source is then left to the collector.
-        if (thread is not null && thread != Thread.CurrentThread)
-        {
-            thread.Join();
-            cts?.Dispose();
-        }
-
+        _thread.Stop();
         return Task.CompletedTask;
     }
 
@@ -206,5 +179,56 @@ internal sealed class FramePacer(int frameMilliseconds)
         }
 
         return true;
+    }
+}
+
+/// <summary>
+/// The background thread of one of the project's tone players: at most one runs at a time, and
+/// Stop cancels it and waits for it.
+/// </summary>
+internal sealed class ToneThread(string name)
+{
+    private readonly object _gate = new();
+    private Thread? _thread;
+    private CancellationTokenSource? _cts;
+
+    /// <summary>Starts the loop that create returns; while one runs, does nothing and create is not called.</summary>
+    public void Start(Func<Action<CancellationToken>> create)
+    {
+        lock (_gate)
+        {
+            if (_thread is not null)
+            {
+                return;
+            }
+
+            var run = create();
+            var cts = new CancellationTokenSource();
+            _cts = cts;
+            _thread = new Thread(() => run(cts.Token)) { IsBackground = true, Name = name };
+            _thread.Start();
+        }
+    }
+
+    public void Stop()
+    {
+        Thread? thread;
+        CancellationTokenSource? cts;
+        lock (_gate)
+        {
+            thread = _thread;
+            cts = _cts;
+            _thread = null;
+            _cts = null;
+        }
+
+        cts?.Cancel();
+        // A stop from the loop's own thread (an event handler) must not wait for itself; its
+        // token source is then left to the collector.
+        if (thread is not null && thread != Thread.CurrentThread)
+        {
+            thread.Join();
+            cts?.Dispose();
+        }
     }
 }
