@@ -63,7 +63,9 @@ public sealed class LinuxNetworkConfigurator
         foreach (var command in plan.Commands)
         {
             var parts = command.Arguments[3].Split('/');
-            var address = new OwnedNetworkAddress(command.Arguments[0] == "-6" ? "inet6" : "inet", parts[0], int.Parse(parts[1]));
+            // Canonicalised as ToAddress does, so the plan's text matches the NIC's readback.
+            var address = new OwnedNetworkAddress(command.Arguments[0] == "-6" ? "inet6" : "inet",
+                IPAddress.Parse(parts[0]).ToString(), int.Parse(parts[1]));
             // The NIC is left untouched when an address exists with a different prefix. Adding it
             // would create a second entry for the same IP.
             if (before.Addresses.Any(a => a.Address == address.Address && a.PrefixLength != address.PrefixLength))
@@ -210,7 +212,7 @@ public sealed class LinuxNetworkConfigurator
         {
             var parts = command.Arguments[3].Split('/');
             var expected = new OwnedNetworkAddress(command.Arguments[0] == "-6" ? "inet6" : "inet",
-                parts[0], int.Parse(parts[1]));
+                IPAddress.Parse(parts[0]).ToString(), int.Parse(parts[1]));
             if (!before.Addresses.Contains(expected))
             {
                 throw new IOException("試験用アドレスが不足しています。NICの設定を復元してから再適用してください。");
