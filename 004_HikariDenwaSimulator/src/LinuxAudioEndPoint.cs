@@ -217,11 +217,12 @@ public sealed class LinuxAudioEndPoint : IAudioSource, IAudioSink, IDisposable
     public void GotEncodedMediaFrame(EncodedAudioFrame frame)
     {
         // Before StartAudioSink or after CloseAudioSink there is no channel, and frames are
-        // dropped.
-        if (_disableSink || _sinkPaused || _playback is null) return;
+        // dropped. The channel is read once, as CloseAudioSink may clear it meanwhile.
+        var playback = _playback;
+        if (_disableSink || _sinkPaused || playback is null) return;
         CheckFormat(frame.AudioFormat);
         var samples = _encoder.DecodeAudio(frame.EncodedAudio, Format);
-        _playback.Writer.TryWrite(samples);
+        playback.Writer.TryWrite(samples);
         Report("RTP受信", Interlocked.Increment(ref _receivedFrames), samples);
     }
 

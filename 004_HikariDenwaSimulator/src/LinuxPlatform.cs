@@ -126,6 +126,9 @@ public sealed class LinuxSipHost : IDisposable
         }
         catch
         {
+            // Undone as Stop does, so IsRunning is false and a later Start tries again.
+            _channel = null;
+            _transport.RemoveSIPChannel(channel);
             channel.Close();
             throw;
         }

@@ -1135,11 +1135,22 @@ public sealed class SipCallSimulator
         // The bind port is not fixed here. The port the library picks is stored in EarlyMediaPort,
         // so the talk session can try to reuse it.
         var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
-        var remoteSdp = SDP.ParseSDPDescription(call.Invite.Body);
-        // The offer comes from the INVITE body. CreateAnswer then gives the SDP carried in the
-        // 180.
-        earlyMedia.SetRemoteDescription(SdpType.offer, remoteSdp);
-        var answerSdp = earlyMedia.CreateAnswer(null);
+        SDP answerSdp;
+        try
+        {
+            var remoteSdp = SDP.ParseSDPDescription(call.Invite.Body);
+            // The offer comes from the INVITE body. CreateAnswer then gives the SDP carried in the
+            // 180.
+            earlyMedia.SetRemoteDescription(SdpType.offer, remoteSdp);
+            answerSdp = earlyMedia.CreateAnswer(null);
+        }
+        catch
+        {
+            // An offer that is missing or cannot be answered frees the early session's port
+            // before the caller answers 500.
+            earlyMedia.Close("invalid-offer");
+            throw;
+        }
         // The PBX may cancel while the early session is being built. The session is closed and the
         // call ended before any handler is attached.
         if (call.ServerAgent.IsCancelled)
@@ -1252,15 +1263,15 @@ public sealed class SipCallSimulator
     }
 
     /// <summary>
-    /// Answers the first Ringing call in list order, which is usually the oldest. With none ringing
-    /// it completes at once.
+    /// Answers the first incoming Ringing call in list order, which is usually the oldest. Outbound
+    /// test calls are skipped. With none ringing it completes at once.
     /// </summary>
     public Task AnswerPendingIncomingCallAsync()
     {
         InboundCall? pending;
         lock (_inboundLock)
         {
-            pending = _inboundCalls.FirstOrDefault(c => c.State == InboundCallState.Ringing);
+            pending = _inboundCalls.FirstOrDefault(c => c.State == InboundCallState.Ringing && !c.Outbound);
         }
 
         return pending is not null ? AnswerInboundCallAsync(pending.Id) : Task.CompletedTask;
@@ -1344,7 +1355,10 @@ public sealed class SipCallSimulator
             call.TalkMedia = mediaSession;
             // Echoes the PBX's Session-Expires if present, or proposes 300 s with the server as
             // refresher.
-            await call.Agent.Answer(call.ServerAgent, mediaSession, BuildSessionTimerAnswerHeaders(call.Invite));
+            if (!await call.Agent.Answer(call.ServerAgent, mediaSession, BuildSessionTimerAnswerHeaders(call.Invite)))
+            {
+                throw new InvalidOperationException("応答(200 OK)を送信できませんでした。");
+            }
         }
         catch (Exception ex)
         {
@@ -2252,9 +2266,18 @@ public sealed class SipCallSimulator
             // Ringback early media for leg 1 while leg 2 rings. Its chosen port is offered in the
             // 180 and tried again when leg 1 is answered.
             var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
-            var remoteSdp = SDP.ParseSDPDescription(inviteRequest.Body);
-            earlyMedia.SetRemoteDescription(SdpType.offer, remoteSdp);
-            var earlyAnswerSdp = earlyMedia.CreateAnswer(null);
+            SDP earlyAnswerSdp;
+            try
+            {
+                var remoteSdp = SDP.ParseSDPDescription(inviteRequest.Body);
+                earlyMedia.SetRemoteDescription(SdpType.offer, remoteSdp);
+                earlyAnswerSdp = earlyMedia.CreateAnswer(null);
+            }
+            catch
+            {
+                earlyMedia.Close("invalid-offer");
+                throw;
+            }
             // A cancel before ringing closes the early media. The finally block then ends the
             // session and returns its two channels.
             if (IsCancelledBeforeAnswer(serverUserAgent, earlyMedia))
@@ -2336,8 +2359,11 @@ public sealed class SipCallSimulator
             }
 
             // Answering leg 1 is the last step. established then keeps the finally block from
-            // tearing the session down.
-            await session.Leg1Agent.Answer(serverUserAgent, leg1Media, BuildSessionTimerAnswerHeaders(inviteRequest));
+            // tearing the session down; a failed answer leaves it false.
+            if (!await session.Leg1Agent.Answer(serverUserAgent, leg1Media, BuildSessionTimerAnswerHeaders(inviteRequest)))
+            {
+                throw new InvalidOperationException("元の発信へ応答(200 OK)を送信できませんでした。");
+            }
             established = true;
             OnLog?.Invoke($"{session.Label} 通話が成立しました(進行中の折り返し: {LoopbackSessionCount}件)。");
             NotifyCallStateChanged();
