@@ -404,6 +404,8 @@ internal sealed class DesktopSession : IDisposable {
                 // Completed in finally, so WaitForMediaAsync never waits on a preparation that
                 // failed or was cancelled.
                 _faxPreparationDone.TrySetResult();
+                // Dispose kept the earlier document and upload while preparing; they are released here.
+                if (_disposed) { _fax?.Dispose(); _fax = null; DeleteUpload(); }
             }
         }
     }
@@ -433,18 +435,29 @@ internal sealed class DesktopSession : IDisposable {
     private async Task SendFaxCoreAsync(LinuxSipHost host, string destination, OutboundCallerId caller, PreparedFaxDocument document) {
         try {
             await host.Calls.PlaceTestFaxCallToPbxAsync(destination, caller, document.TiffPath, document.PageCount);
-        } finally { lock (_gate) _faxSending = false; }
+        } finally {
+            lock (_gate) {
+                _faxSending = false;
+                // Dispose kept the document and upload for this send; they are released here.
+                if (_disposed) { _fax?.Dispose(); _fax = null; DeleteUpload(); }
+            }
+        }
     }
 
     public void Dispose() {
         CancelCapacityTest();
         StopAutomaticForDispose();
-        LinuxSipHost? host;
+        LinuxSipHost? host; Task send;
         // Only the first call passes. The host is detached under the gate and disposed outside it.
-        lock (_gate) { if (_disposed) return; _disposed = true; host = _host; _host = null; }
+        lock (_gate) { if (_disposed) return; _disposed = true; host = _host; _host = null; send = _faxSendTask; }
         host?.Dispose();
+        // Once the host has stopped its calls, a connected send hangs up and a ringing one is
+        // cancelled. It is waited for (at most 5 seconds), so its finally block releases the
+        // document and upload before the process exits.
+        try { send.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
         try { _network.Dispose(); } catch (Exception ex) { Log("ネットワーク模擬の終了を確認できません: " + ex.Message); }
-        // The document and upload are kept while a send or preparation still uses them.
+        // The document and upload are kept while a send or preparation still uses them; its own
+        // finally block releases them.
         lock (_gate) { if (!_faxSending && !_faxPreparing) { _fax?.Dispose(); _fax = null; DeleteUpload(); } }
     }
 }
