@@ -22,8 +22,8 @@ wand=$(ls /usr/lib/x86_64-linux-gnu/libMagickWand-6.Q16.so.6 /usr/lib/*/libMagic
 ln -sf "$wand" out/libMagickWand-7.Q16.so.10
 cp -P out/lib*.so* out/cli/
 
-dotnet publish 001_Desktop/HikariDenwaSimulator.Desktop.csproj -c Release -o out --nologo -v q
-dotnet publish 003_part/HikariDenwaSimulator.Linux.csproj -c Release -o out/cli --nologo -v q
+dotnet publish src/Desktop/HikariDenwaSimulator.Desktop.csproj -c Release -o out --nologo -v q
+dotnet publish src/Cli/HikariDenwaSimulator.Linux.csproj -c Release -o out/cli --nologo -v q
 
 # What the tests need running: the system bus and polkit for pkexec.
 # A pid file left by a bus that no longer runs keeps dbus-daemon from starting.
