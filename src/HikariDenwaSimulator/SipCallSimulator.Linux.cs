@@ -615,7 +615,7 @@ public sealed class SipCallSimulator
         LogChannelUsage();
 
         var domain = _config.DhcpSipDomain;
-        var targetUri = $"<sip:{calledNumber}@{domain}>";
+        var remoteUri = $"<sip:{calledNumber}@{domain}>";
         OnLog?.Invoke($"[網→PBX試験発信(FAX)] {calledNumber} 宛のFAX着信を模擬してPBX({destination})へ発信します...");
 
         T30AudioBridge bridge;
@@ -647,18 +647,18 @@ public sealed class SipCallSimulator
         var (fromUri, idHeaders) = BuildCallerIdentity(caller, domain);
         var descriptor = new SIPCallDescriptor(destination, (string?)null)
         {
-            To = targetUri,
+            To = remoteUri,
             From = fromUri,
-            CustomHeaders = BuildOutboundSessionTimerHeaders([$"P-Called-Party-ID: {targetUri}", .. idHeaders]),
+            CustomHeaders = BuildOutboundSessionTimerHeaders([$"P-Called-Party-ID: {remoteUri}", .. idHeaders]),
         };
 
         try
         {
             // Gives up ringing after BusyToneMaxSeconds (30) seconds. Ringback from the bridge is
             // stopped whether or not the PBX answered.
-            var dialed = await _faxTestUserAgent.Call(descriptor, mediaSession, BusyToneMaxSeconds);
+            var answered = await _faxTestUserAgent.Call(descriptor, mediaSession, BusyToneMaxSeconds);
             bridge.StopRingback();
-            if (!dialed)
+            if (!answered)
             {
                 OnLog?.Invoke("[網→PBX試験発信(FAX)] PBXが応答しませんでした。");
                 return false;
@@ -675,19 +675,19 @@ public sealed class SipCallSimulator
                 var timeout = Task.Delay(TimeSpan.FromMinutes(3 * pageCount));
                 // The wait ends on whichever comes first: the fax result, the time limit, the PBX
                 // hanging up, or StopAllCalls completing _linuxStopping.
-                var closed = await Task.WhenAny(completed.Task, timeout, hungupByPeer.Task, _linuxStopping.Task);
-                if (closed == completed.Task)
+                var finished = await Task.WhenAny(completed.Task, timeout, hungupByPeer.Task, _linuxStopping.Task);
+                if (finished == completed.Task)
                 {
                     var result = completed.Task.Result;
                     OnLog?.Invoke(result.Success
                         ? $"[網→PBX試験発信(FAX)] 送信完了。{result.PagesTransmitted}ページ送信（{result.BitRate}bps）。"
                         : $"[網→PBX試験発信(FAX)] 送信失敗(completion_code={result.CompletionCode})。");
                 }
-                else if (closed == _linuxStopping.Task)
+                else if (finished == _linuxStopping.Task)
                 {
                     OnLog?.Invoke("[網→PBX試験発信(FAX)] 終了操作により送信を中断しました。");
                 }
-                else if (closed == hungupByPeer.Task)
+                else if (finished == hungupByPeer.Task)
                 {
                     OnLog?.Invoke("[網→PBX試験発信(FAX)] 送信中に相手が切断しました。FAX送信を中断します。");
                 }
