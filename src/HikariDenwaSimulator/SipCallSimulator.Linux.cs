@@ -1138,10 +1138,9 @@ public sealed class SipCallSimulator
         SDP answerSdp;
         try
         {
-            var remoteSdp = SDP.ParseSDPDescription(call.Invite.Body);
             // The offer comes from the INVITE body. CreateAnswer then gives the SDP carried in the
             // 180.
-            earlyMedia.SetRemoteDescription(SdpType.offer, remoteSdp);
+            earlyMedia.SetRemoteDescription(SdpType.offer, SDP.ParseSDPDescription(call.Invite.Body));
             answerSdp = earlyMedia.CreateAnswer(null);
         }
         catch
@@ -2269,8 +2268,7 @@ public sealed class SipCallSimulator
             SDP earlyAnswerSdp;
             try
             {
-                var remoteSdp = SDP.ParseSDPDescription(inviteRequest.Body);
-                earlyMedia.SetRemoteDescription(SdpType.offer, remoteSdp);
+                earlyMedia.SetRemoteDescription(SdpType.offer, SDP.ParseSDPDescription(inviteRequest.Body));
                 earlyAnswerSdp = earlyMedia.CreateAnswer(null);
             }
             catch
@@ -2446,10 +2444,9 @@ public sealed class SipCallSimulator
     /// </summary>
     internal static VoIPMediaSession CreateEarlyMediaSession(IPAddress? bindAddress, int bindPort = 0)
     {
-        var endPoints = new MediaEndPoints { AudioSource = new RingbackToneAudioSource() };
         return new LinuxVoIPMediaSession(new VoIPMediaSessionConfig
         {
-            MediaEndPoint = endPoints,
+            MediaEndPoint = new MediaEndPoints { AudioSource = new RingbackToneAudioSource() },
             BindAddress = bindAddress,
             BindPort = bindPort,
         });
