@@ -49,7 +49,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
     /// The ringback loop indexes this cyclically with a modulo on its length, so it must be
     /// non-empty.
     /// </summary>
-    private static readonly short[] RingbackCycleSamples = NttRingbackTone.BuildCycleSamples(8000, 8000);
+    private static readonly short[] RingbackCycleSamples = NttRingbackTone.BuildCycleSamples(SampleRate, 8000);
 
     private readonly AudioEncoder _codec = new(false, false);
     /// <summary>
@@ -361,7 +361,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
 
                 try
                 {
-                    _localSpeaker.GotEncodedMediaFrame(new EncodedAudioFrame(0, PcmuFormat, (uint)FrameMilliseconds, encoded));
+                    _localSpeaker.GotEncodedMediaFrame(new EncodedAudioFrame(0, PcmuFormat, FrameMilliseconds, encoded));
                 }
                 catch
                 {
