@@ -44,7 +44,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
     private const int SamplesPerFrame = SampleRate * FrameMilliseconds / 1000;
 
     private static readonly AudioFormat PcmuFormat = new AudioFormat(AudioCodecsEnum.PCMU, 0, SampleRate);
-    private static readonly System.Net.IPEndPoint RingbackDummyEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0);
+    private static readonly System.Net.IPEndPoint PlaceholderEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0);
     /// <summary>
     /// The ringback loop indexes this cyclically with a modulo on its length, so it must be
     /// non-empty.
@@ -249,7 +249,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
         SetAudioSinkFormat(frame.AudioFormat);
         // Only the payload and format matter downstream, so the RTP header fields are zero and the
         // endpoint is a fixed loopback placeholder.
-        GotAudioRtp(RingbackDummyEndPoint, 0u, 0u, 0u, frame.AudioFormat.FormatID, false, frame.EncodedAudio);
+        GotAudioRtp(PlaceholderEndPoint, 0u, 0u, 0u, frame.AudioFormat.FormatID, false, frame.EncodedAudio);
     }
 
     // --- IAudioSource: T.30 frames being sent to the remote party (driven by PumpTx's own clock) ---
@@ -314,7 +314,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
         var restore = LinuxAudioTiming.EnterLowSlack();
         try
         {
-            var lookAhead = new short[SamplesPerFrame];
+            var pcmFrame = new short[SamplesPerFrame];
             var cyclePosition = 0;
             var clock = Stopwatch.StartNew();
             long nextTick = 0;
@@ -344,14 +344,14 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
                 // at frame boundaries.
                 for (var i = 0; i < SamplesPerFrame; i++)
                 {
-                    lookAhead[i] = RingbackCycleSamples[cyclePosition];
+                    pcmFrame[i] = RingbackCycleSamples[cyclePosition];
                     cyclePosition = (cyclePosition + 1) % RingbackCycleSamples.Length;
                 }
 
                 byte[] encoded;
                 try
                 {
-                    encoded = _codec.EncodeAudio(lookAhead, PcmuFormat);
+                    encoded = _codec.EncodeAudio(pcmFrame, PcmuFormat);
                 }
                 catch
                 {
