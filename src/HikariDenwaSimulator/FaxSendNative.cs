@@ -29,43 +29,43 @@ internal static class FaxSendNative
     /// The returned handle is passed to the other calls and released with faxsend_free.
     /// CharSet.Ansi marshals both strings as narrow characters.
     /// </summary>
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
     public static extern IntPtr faxsend_create(string tiffPath, string localIdent);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
     public static extern IntPtr faxsend_create_receiver(string tiffOutPath, string localIdent);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_set_completion_callback(IntPtr handle, CompletionCallback callback, IntPtr userData);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_set_frame_callback(IntPtr handle, FrameCallback callback, IntPtr userData);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_set_phase_b_callback(IntPtr handle, PhaseCallback callback, IntPtr userData);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_set_phase_d_callback(IntPtr handle, PhaseCallback callback, IntPtr userData);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_set_supported_modems(IntPtr handle, int supportedModems);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_set_supported_compressions(IntPtr handle, int supportedCompressions);
 
     /// <summary>
     /// The array is marshalled only for this call, so native code must not keep a pointer to it.
     /// </summary>
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int faxsend_rx(IntPtr handle, short[] samples, int count);
 
     /// <summary>
     /// A blittable short[] is pinned, so samples written by native code land directly in outBuffer
     /// without an [Out] attribute.
     /// </summary>
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int faxsend_tx(IntPtr handle, short[] outBuffer, int maxCount);
 
-    [DllImport("faxsend", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void faxsend_free(IntPtr handle);
 }
