@@ -114,8 +114,8 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
 
             try
             {
-                OnAudioSourceEncodedSample?.Invoke((uint)SamplesPerFrame, frame);
-                OnAudioSourceEncodedFrameReady?.Invoke(new EncodedAudioFrame(0, PcmuFormat, (uint)FrameMilliseconds, frame));
+                OnAudioSourceEncodedSample?.Invoke(SamplesPerFrame, frame);
+                OnAudioSourceEncodedFrameReady?.Invoke(new EncodedAudioFrame(0, PcmuFormat, FrameMilliseconds, frame));
             }
             catch (Exception ex)
             {
