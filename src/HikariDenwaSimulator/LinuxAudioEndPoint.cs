@@ -162,7 +162,7 @@ public sealed class LinuxAudioEndPoint : IAudioSource, IAudioSink, IDisposable
     public void ExternalAudioSourceRawSample(AudioSamplingRatesEnum rate, uint duration, short[] samples)
     {
         // Only 8000 Hz is accepted; the duration argument is not used.
-        if ((int)rate != 8000) throw new NotSupportedException("PCM入力は8000Hzを指定してください。");
+        if (rate != AudioSamplingRatesEnum.Rate8KHz) throw new NotSupportedException("PCM入力は8000Hzを指定してください。");
         if (!_disableSource && !_sourcePaused) Emit(samples);
     }
 
