@@ -60,7 +60,7 @@ public static class CallCapacityProbe
             try { progress(new("CleaningUp", Snapshot())); } catch { }
         }
         // One failed dispose reports incomplete cleanup instead of throwing.
-        var contains = (await Task.WhenAll(legs.Select(async leg => { try { await leg.DisposeAsync(); return true; } catch { return false; } }))).All(success => success);
+        var cleanupComplete = (await Task.WhenAll(legs.Select(async leg => { try { await leg.DisposeAsync(); return true; } catch { return false; } }))).All(success => success);
         var accepted = observed.Count(IsActive);
         var occupied = observed.FirstOrDefault(call => call.State is "Busy")?.Number;
         var reason = outcome switch
@@ -75,8 +75,8 @@ public static class CallCapacityProbe
             "Inconclusive" => "着信の途中終了・BT以外の拒否・遅延した応答を検出しました。着信上限は確定できません。",
             _ => "発信処理に失敗しました: " + failure + " 着信上限は未確定です。"
         };
-        return new CapacityResult(outcome, legs.Count, accepted, occupied, contains,
-            reason + (contains ? " 試験呼の切断処理を完了しました。" : " 一部の試験呼の切断処理を確認できません。「終了」で停止してください。"), observed);
+        return new CapacityResult(outcome, legs.Count, accepted, occupied, cleanupComplete,
+            reason + (cleanupComplete ? " 試験呼の切断処理を完了しました。" : " 一部の試験呼の切断処理を確認できません。「終了」で停止してください。"), observed);
 
         CapacityLegState[] Snapshot() => [.. legs.Select(leg => leg.State)];
 
