@@ -36,8 +36,8 @@ public static class ConfigurationCheck
     public static IReadOnlyList<string> Validate(SimulatorConfig config)
     {
         var errors = new List<string>();
-        var network = config.ValidateNetworkSettings();
-        if (network is not null) errors.Add(network);
+        var networkError = config.ValidateNetworkSettings();
+        if (networkError is not null) errors.Add(networkError);
         if (string.IsNullOrWhiteSpace(config.DhcpContractedNumber)) errors.Add("DhcpContractedNumberを入力してください。");
         if (string.IsNullOrWhiteSpace(config.SimulatorContractedNumber)) errors.Add("SimulatorContractedNumberを入力してください。");
         if (config.ListenPort is < 1 or > 65535) errors.Add("ListenPortは1～65535にしてください。");
@@ -124,8 +124,7 @@ public sealed class DelegatedRouteLease
         try
         {
             // Rebuilding from bytes drops the scope ID, so the stored text has no zone suffix.
-            var prefix = new IPAddress(gateway.GetAddressBytes()).ToString();
-            var lease = new Lease(plan.InterfaceName, plan.DelegatedPrefix, prefix);
+            var lease = new Lease(plan.InterfaceName, plan.DelegatedPrefix, new IPAddress(gateway.GetAddressBytes()).ToString());
             // A leftover record must equal this lease by value, otherwise the earlier route has to
             // be reverted first.
             if (System.IO.File.Exists(this.path)) { var old = System.Text.Json.JsonSerializer.Deserialize<Lease>(await System.IO.File.ReadAllTextAsync(this.path)); if (old != lease) throw new InvalidOperationException("前回のBRU経路を復元してから再試行してください。"); }
