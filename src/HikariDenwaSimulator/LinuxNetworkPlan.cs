@@ -21,13 +21,13 @@ public sealed record LinuxNetworkPlan(string InterfaceName,IReadOnlyList<Network
   // The prefix is the count of set bits in the mask. For prefixes up to /30, host bits all zero or
   // all one are rejected. For /24 the host mask is 255, so .0 and .255 fail. /31 and /32 skip this
   // check.
-  var subnet=System.Net.IPAddress.Parse(config.DhcpSimulatorAddress);var client=System.Net.IPAddress.Parse(config.DhcpOfferedClientAddress);var listen=System.Net.IPAddress.Parse(config.ListenAddress); IPAddress[] addresses={subnet,client,listen}; if(addresses.Any(IPAddress.IsLoopback))throw new ArgumentException("NIC設定の計画にはループバックアドレスを指定できません。"); int prefix=System.Net.IPAddress.Parse(config.DhcpSubnetMask).GetAddressBytes().Sum(b=>System.Numerics.BitOperations.PopCount(b));if(prefix==0)throw new ArgumentException("試験用サブネットに/0は指定できません。");if(prefix<=30){uint mask=(uint)((1L<<(32-prefix))-1); foreach(var address in new[]{subnet,client}){uint value=address.GetAddressBytes().Aggregate(0u,(current,part)=>(current<<8)|part)&mask;if(value==0||value==mask)throw new ArgumentException("ネットワークアドレスとブロードキャストアドレスは自局・払い出し先に指定できません。");}}
-  if(Network(subnet,prefix)!=Network(client,prefix)||subnet.Equals(client))throw new ArgumentException("自局と払い出しアドレスは、同じサブネットの異なるアドレスにしてください。");
+  var server=System.Net.IPAddress.Parse(config.DhcpSimulatorAddress);var client=System.Net.IPAddress.Parse(config.DhcpOfferedClientAddress);var listen=System.Net.IPAddress.Parse(config.ListenAddress); if(new[]{server,client,listen}.Any(IPAddress.IsLoopback))throw new ArgumentException("NIC設定の計画にはループバックアドレスを指定できません。"); int prefix=System.Net.IPAddress.Parse(config.DhcpSubnetMask).GetAddressBytes().Sum(b=>System.Numerics.BitOperations.PopCount(b));if(prefix==0)throw new ArgumentException("試験用サブネットに/0は指定できません。");if(prefix<=30){uint mask=(uint)((1L<<(32-prefix))-1); foreach(var address in new[]{server,client}){uint value=address.GetAddressBytes().Aggregate(0u,(current,part)=>(current<<8)|part)&mask;if(value==0||value==mask)throw new ArgumentException("ネットワークアドレスとブロードキャストアドレスは自局・払い出し先に指定できません。");}}
+  if(Network(server,prefix)!=Network(client,prefix)||server.Equals(client))throw new ArgumentException("自局と払い出しアドレスは、同じサブネットの異なるアドレスにしてください。");
   // "replace" adds or updates the address, so running the plan twice gives the same result.
   var commands=new List<NetworkCommand>();void Add(System.Net.IPAddress address,int length,bool v6=false)=>commands.Add(new("ip",new[]{v6?"-6":"-4","address","replace",$"{address}/{length}","dev",nic}));
-  // The subnet address carries the real prefix so the kernel gets the on-link route. A separate
+  // The server address carries the real prefix so the kernel gets the on-link route. A separate
   // listen address only needs /32.
-  if(!listen.Equals(subnet))Add(listen,32);Add(subnet,prefix);string? delegated=null;
+  if(!listen.Equals(server))Add(listen,32);Add(server,prefix);string? delegated=null;
   if(config.Dhcpv6Enabled){var ra=System.Net.IPAddress.Parse(config.RaLocalAddress);var route=System.Net.IPAddress.Parse(config.Dhcpv6DelegatedPrefix);
    if(ra.Equals(IPAddress.IPv6Any)||ra.IsIPv6Multicast||ra.IsIPv6LinkLocal||IPAddress.IsLoopback(ra)||ra.ScopeId!=0)throw new ArgumentException("RA配信元にはスコープ指定のないユニキャストIPv6アドレスを指定してください。");
    if(route.Equals(IPAddress.IPv6Any)||route.IsIPv6Multicast||route.IsIPv6LinkLocal||IPAddress.IsLoopback(route)||route.ScopeId!=0)throw new ArgumentException("委譲プレフィックスにはユニキャストIPv6アドレスを指定してください。");
