@@ -4,7 +4,7 @@ using System.Net.NetworkInformation; using System.Net.Sockets; using System.Runt
 namespace HikariDenwaSimulator;
 public static class LinuxSocketBinding
 {
- public static NetworkInterface FindInterface(SimulatorConfig config){var match=NetworkInterface.GetAllNetworkInterfaces().SingleOrDefault(n=>n.Name==config.NetworkInterfaceName)??throw new InvalidOperationException("試験専用NICを指定してください。");var unicast=match.GetIPProperties().UnicastAddresses;if(!unicast.Any(address=>address.Address.ToString()==config.DhcpSimulatorAddress))throw new InvalidOperationException("指定したNICに試験用IPv4アドレスがありません。");return match;}
+ public static NetworkInterface FindInterface(SimulatorConfig config){var match=NetworkInterface.GetAllNetworkInterfaces().SingleOrDefault(n=>n.Name==config.NetworkInterfaceName)??throw new InvalidOperationException("試験専用NICを指定してください。");if(!match.GetIPProperties().UnicastAddresses.Any(address=>address.Address.ToString()==config.DhcpSimulatorAddress))throw new InvalidOperationException("指定したNICに試験用IPv4アドレスがありません。");return match;}
  /// <summary>
  /// A NUL inside the name would cut it short, so it is refused.
  /// </summary>
