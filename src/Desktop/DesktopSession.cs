@@ -109,7 +109,7 @@ internal sealed class DesktopSession : IDisposable {
             try {
                 // StartCore runs under the gate only after re-checking the token, so a
                 // cancellation that lands after the network is up cannot start a SIP host.
-                await _network.RunAutomaticAsync(_path, ct2 => { lock (_gate) { ct2.ThrowIfCancellationRequested(); StartCore(); } }, StopMedia, phase, token);
+                await _network.RunAutomaticAsync(_path, startToken => { lock (_gate) { startToken.ThrowIfCancellationRequested(); StartCore(); } }, StopMedia, phase, token);
                 lock (_gate) _manualNetworkTouched = false;
             } catch (NetworkSessionException ex) when (!ex.NeedsRestore) {
                 lock (_gate) _manualNetworkTouched = false;
@@ -259,16 +259,16 @@ internal sealed class DesktopSession : IDisposable {
             // The config is written to a unique temp file beside the target and then moved over
             // it, so the file is always either the old or the new config. The finally block
             // removes the temp file when writing or moving fails.
-            string tmp = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string temporary = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try {
-                using (var stream = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write)) {
+                using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write)) {
                     if (OperatingSystem.IsLinux())
-                        File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                        File.SetUnixFileMode(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                     JsonSerializer.Serialize(stream, config, new JsonSerializerOptions { WriteIndented = true });
                 }
-                File.Move(tmp, _path, true);
+                File.Move(temporary, _path, true);
             } finally {
-                if (File.Exists(tmp)) File.Delete(tmp);
+                if (File.Exists(temporary)) File.Delete(temporary);
             }
             // The config changes only after a successful write. The host is dropped so the next
             // start builds one from the new config.
