@@ -57,9 +57,7 @@ internal static class SipConsole
                                 host.Calls.HangupInboundCall(callId);
                                 break;
                             case ["call", var destination, var caller]:
-                                var target = destination;
-                                var from = caller;
-                                TrackOperation(host.Calls.PlaceTestCallToPbxAsync(target, from));
+                                TrackOperation(host.Calls.PlaceTestCallToPbxAsync(destination, caller));
                                 break;
                             // The path may contain spaces and is rejoined with single spaces, so
                             // runs of spaces collapse to one.

@@ -185,8 +185,8 @@ internal sealed class PrivilegedNetworkController(string root, Action<string> lo
             _output = ReadAsync(_process.StandardOutput, ready, _process); _errors = ReadAsync(_process.StandardError);
             // Either the provisioning marker arrives or the helper exits first, which counts as a
             // failed start.
-            var exited = _process.WaitForExitAsync(); var completed = await Task.WhenAny(ready.Task, exited);
-            if (completed == exited)
+            var exited = _process.WaitForExitAsync();
+            if (await Task.WhenAny(ready.Task, exited) == exited)
             {
                 await Task.WhenAll(_output, _errors);
                 throw new IOException($"ネットワーク模擬が起動しませんでした（終了コード{_process.ExitCode}）。ログを確認してください。");
