@@ -53,26 +53,26 @@ async function act(method, path, body) {
 function text(id, value) { $(id).textContent = value; }
 function fillIfEmpty(id, value) { if (!$(id).value && value) $(id).value = value; }
 
-function render(s) {
-	text("session-phase", s.Session.Phase);
-	text("session-message", s.Session.Message);
-	text("registered", s.Registered ? "登録済み" : "未登録");
-	text("registered-number", s.RegisteredNumber || "-");
-	text("running", s.Running ? "待受中" : "停止中");
-	text("network", (s.NetworkRunning ? "動作中" : "停止中") + (s.NetworkBusy ? "（処理中）" : ""));
-	text("scenario-current", s.Scenario);
+function render(state) {
+	text("session-phase", state.Session.Phase);
+	text("session-message", state.Session.Message);
+	text("registered", state.Registered ? "登録済み" : "未登録");
+	text("registered-number", state.RegisteredNumber || "-");
+	text("running", state.Running ? "待受中" : "停止中");
+	text("network", (state.NetworkRunning ? "動作中" : "停止中") + (state.NetworkBusy ? "（処理中）" : ""));
+	text("scenario-current", state.Scenario);
 	const select = $("scenario");
 	if (select.options.length === 0) {
-		for (const name of s.Scenarios) select.add(new Option(name, name));
-		select.value = s.Scenario;
+		for (const name of state.Scenarios) select.add(new Option(name, name));
+		select.value = state.Scenario;
 	}
 
-	const calls = JSON.stringify(s.Calls);
+	const calls = JSON.stringify(state.Calls);
 	if (calls !== lastCalls) {
 		lastCalls = calls;
 		const list = $("calls");
 		list.replaceChildren();
-		for (const call of s.Calls) {
+		for (const call of state.Calls) {
 			const item = document.createElement("li");
 			item.append(call.Display + " ");
 			for (const [label, path] of [["応答", "/api/answer"], ["保留", "/api/hold"], ["切断", "/api/hangup"]]) {
@@ -83,13 +83,13 @@ function render(s) {
 			}
 			list.append(item);
 		}
-		$("no-calls").hidden = s.Calls.length > 0;
+		$("no-calls").hidden = state.Calls.length > 0;
 	}
 
-	text("fax-document", s.FaxDocumentName ? s.FaxDocumentName + "（" + s.FaxPages + "ページ）" : "なし");
-	text("fax-status", (s.FaxPreparing ? "原稿を変換中です。" : "") + (s.FaxSending ? "FAX送信中です。" : ""));
+	text("fax-document", state.FaxDocumentName ? state.FaxDocumentName + "（" + state.FaxPages + "ページ）" : "なし");
+	text("fax-status", (state.FaxPreparing ? "原稿を変換中です。" : "") + (state.FaxSending ? "FAX送信中です。" : ""));
 
-	const capacity = s.CapacityTest;
+	const capacity = state.CapacityTest;
 	text("capacity-message", capacity.Message + (capacity.Running ? "（測定中）" : ""));
 	const legs = $("capacity-calls");
 	legs.replaceChildren();
@@ -102,7 +102,7 @@ function render(s) {
 	text("capacity-result", result ? "結果: " + result.Outcome + " 受理 " + result.Accepted + "本 / 発信 " + result.Attempts + "本" +
 		(capacity.ReportFile ? " 記録: logs/" + capacity.ReportFile : "") : "");
 
-	const config = s.Config;
+	const config = state.Config;
 	for (const prefix of ["call", "capacity", "fax"]) {
 		fillIfEmpty(prefix + "-destination", config.DhcpContractedNumber);
 		fillIfEmpty(prefix + "-caller", config.SimulatorContractedNumber);
@@ -111,7 +111,7 @@ function render(s) {
 
 	const logs = $("logs");
 	const atEnd = logs.scrollTop + logs.clientHeight >= logs.scrollHeight - 4;
-	logs.textContent = s.Logs.join("\n");
+	logs.textContent = state.Logs.join("\n");
 	if (atEnd) logs.scrollTop = logs.scrollHeight;
 }
 
