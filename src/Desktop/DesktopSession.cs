@@ -151,7 +151,7 @@ internal sealed class DesktopSession : IDisposable {
             var identity = new OutboundCallerId(caller, Presentation(presentation));
             // The destination must be a configured simulated number. The caller is checked only
             // when the number is presented.
-            if (!host.Calls.GetSimulatedNumbers().Contains(destination) ||
+            if (!host.Calls.GetPbxNumbers().Contains(destination) ||
                 (!identity.Anonymous && !host.Calls.GetSimulatorNumbers().Contains(caller!)))
                 throw new ArgumentException("設定した実機側の着信先番号とシミュレーター側の発信者番号を選択してください。");
             var options = new CapacityOptions(maxCalls, holdSeconds, ignoreContractLimit);

@@ -309,7 +309,7 @@ public sealed class SipCallSimulator
     /// Lists the PBX-side numbers: the DHCP contracted number first when it is not blank, then the
     /// additional numbers in configured order. Duplicates are not removed.
     /// </summary>
-    public IReadOnlyList<string> GetSimulatedNumbers()
+    public IReadOnlyList<string> GetPbxNumbers()
     {
         var numbers = new List<string>();
         if (!string.IsNullOrWhiteSpace(_config.DhcpContractedNumber))
@@ -350,7 +350,7 @@ public sealed class SipCallSimulator
 
     /// <summary>PBXからの発信先が契約者番号(自局)か（末尾一致）。</summary>
     private string? MatchPbxContractNumber(string dialedNumber)
-        => MatchBySuffix(GetSimulatedNumbers(), dialedNumber);
+        => MatchBySuffix(GetPbxNumbers(), dialedNumber);
 
     /// <summary>
     /// Returns the first configured number that ends with the dialed digits. For example, dialed
@@ -654,9 +654,9 @@ public sealed class SipCallSimulator
 
         try
         {
-            // Gives up ringing after BusyToneMaxSeconds (30) seconds. Ringback from the bridge is
+            // Gives up ringing after 30 seconds. Ringback from the bridge is
             // stopped whether or not the PBX answered.
-            var answered = await _faxTestUserAgent.Call(descriptor, mediaSession, BusyToneMaxSeconds);
+            var answered = await _faxTestUserAgent.Call(descriptor, mediaSession, 30);
             bridge.StopRingback();
             if (!answered)
             {
@@ -1830,9 +1830,9 @@ public sealed class SipCallSimulator
         var audioEndPoint = new LinuxAudioEndPoint(new AudioEncoder(false, false), -1, -1, disableSource, false, null, audioLog);
         // Only PCMU is offered and accepted in the SDP.
         audioEndPoint.RestrictFormats(format => format.Codec == AudioCodecsEnum.PCMU);
-        // The hold tone buffer has LocalToneSampleRate samples at that rate, one second per cycle.
+        // The hold tone cycle is built at LocalToneSampleRate with a peak amplitude of 8000.
         var holdable = new HoldableAudioEndPoint(audioEndPoint, audioEndPoint,
-            HoldTone.BuildCycleSamples(LocalToneSampleRate, LocalToneSampleRate));
+            HoldTone.BuildCycleSamples(LocalToneSampleRate, 8000));
         var session = new LinuxVoIPMediaSession(new VoIPMediaSessionConfig
         {
             MediaEndPoint = new MediaEndPoints { AudioSource = holdable, AudioSink = holdable },
@@ -1963,11 +1963,11 @@ public sealed class SipCallSimulator
 
     /// <summary>
     /// Pseudo ringback played locally while an outbound test call rings, built at 8000 samples per
-    /// second from a one-second cycle length.
+    /// second with a peak amplitude of 8000.
     /// </summary>
     private void StartOutboundTestRingback()
         => StartLocalTone(ref _outboundTestRingbackPlayer, ref _outboundTestRingbackStream, "擬似RBT",
-            NttRingbackTone.BuildCycleSamples(LocalToneSampleRate, LocalToneSampleRate));
+            NttRingbackTone.BuildCycleSamples(LocalToneSampleRate, 8000));
 
     private void StopOutboundTestRingback()
         => StopLocalTone(ref _outboundTestRingbackPlayer, ref _outboundTestRingbackStream);
@@ -2715,7 +2715,7 @@ public sealed class SipCallSimulator
                 throw new InvalidOperationException("実機の登録が必要です。");
             }
 
-            if (!GetSimulatedNumbers().Contains(destination)
+            if (!GetPbxNumbers().Contains(destination)
                 || !caller.Anonymous && !GetSimulatorNumbers().Contains(caller.Number))
             {
                 throw new ArgumentException("設定済みの実機側番号とシミュレーター側番号を選択してください。");
